@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Threading;
 using DSUtilities.IO.FileSystemUtilities;
 using FtpTransferCore.ClientSettings;
-using FtpTransferCore.Communicator;
 using FtpTransferCore.FtpComponentContract;
 using FtpTransferCore.FtpComponentContract.Enums;
 using FtpTransferCore.FtpComponentContract.EventArgs;

@@ -181,7 +181,7 @@ namespace RebexFtpComponent
 
         private static bool IsProxyConnectionTypeNone(IFtpConnectionSettings connectionSettings)
         {
-            return connectionSettings.ProxySetting.ConnectionType == ProxyConnectionType.None;
+            return connectionSettings.ProxySetting.ConnectionType == ProxyConnectionType.WithoutProxy;
         }
 
         public bool IsConnectionOpen()
@@ -277,7 +277,7 @@ namespace RebexFtpComponent
 
         private void SetProxy(IProxySettings proxySettings)
         {
-            if (proxySettings != null && proxySettings.ConnectionType != ProxyConnectionType.None)
+            if (proxySettings != null && proxySettings.ConnectionType != ProxyConnectionType.WithoutProxy)
             {
                 _sftp.Proxy = ConfigureProxyObject(proxySettings);
             }
@@ -830,7 +830,7 @@ namespace RebexFtpComponent
             return remoteItemsCollection.Where(item => !item.IsDirectory).Sum(item => (long) item.Size);
         }
 
-        public void SetFtpMode(Enums.FtpMode ftpMode)
+        public void SetFtpMode(FtpMode ftpMode)
         {
             throw new NotImplementedException();
         }

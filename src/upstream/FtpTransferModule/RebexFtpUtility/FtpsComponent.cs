@@ -1,7 +1,5 @@
 using System;
 using CertificateValidation;
-using FtpTransferCore.ErrorHandling;
-using FtpTransferCore.ErrorHandling.Exceptions;
 using FtpTransferCore.FtpComponentContract.EventArgs;
 using FtpTransferCore.StringResources;
 using FtpTransferCore.FtpComponentContract;

@@ -1,0 +1,7 @@
+namespace FtpTransferCore.StringResources
+{
+    public static class Strings
+    {
+        public static string LocalDisk => "Local Disk";
+    }
+}
