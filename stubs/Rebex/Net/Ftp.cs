@@ -34,7 +34,7 @@ namespace Rebex.Net
         public int Timeout { get; set; } = 60000;
         public bool Passive { get; set; } = true;
         public FtpTransferType TransferType { get; set; }
-        public FtpExtensions EnabledExtensions { get; set; } = FtpExtensions.MachineProcessingList;
+        public FtpExtensions EnabledExtensions { get; set; } // MLSD lists no links: LIST unless enabled
         public FtpState State { get; private set; }
         public bool IsBusy => State != FtpState.Disconnected && State != FtpState.Ready;
 
@@ -58,12 +58,22 @@ namespace Rebex.Net
             _client.Config.EncryptionMode = encryption;
             _client.Config.ConnectTimeout = _client.Config.ReadTimeout = Timeout;
             _client.Config.DataConnectionConnectTimeout = _client.Config.DataConnectionReadTimeout = Timeout;
-            _client.LegacyLogger = OnLog;
+            _client.LegacyLogger = OnLog; _client.Config.LogToConsole = Environment.GetEnvironmentVariable("RFC_DEBUG") != null;
             _client.ValidateCertificate += OnValidateCertificate;
             _serverName = serverName;
             _acceptedCertificate = null;
             _certificateRejected = false;
-            Run(FtpState.Processing, () => _client.Connect());
+            Run(FtpState.Processing, () =>
+            {
+                try
+                {
+                    _client.Connect();
+                }
+                catch (FtpCommandException ex) when (ex.CompletionCode == "530" && _client.IsConnected)
+                {
+                    // FluentFTP asks for the working directory last; before Login the server refuses it.
+                }
+            });
         }
 
         private FtpClient CreateClient(string host, int port)
@@ -93,15 +103,14 @@ namespace Rebex.Net
         {
             Run(FtpState.Processing, () =>
             {
+                _client.Credentials = new NetworkCredential(userName, password); // for FXP's extra connections too
                 var reply = _client.Execute("USER " + userName);
                 if (reply.Type == FtpResponseType.PositiveIntermediate)
                 {
                     reply = _client.Execute("PASS " + password);
                 }
 
-                ThrowIfFailed(reply);
-                _client.Credentials = new NetworkCredential(userName, password); // for the extra connections of FXP
-                return reply;
+                return ThrowIfFailed(reply);
             });
         }
 
@@ -187,7 +196,7 @@ namespace Rebex.Net
 
         public FtpItemCollection GetList()
         {
-            var options = FtpListOption.Auto;
+            var options = FtpListOption.NoPath; // "LIST -a" of the working directory
             if ((EnabledExtensions & FtpExtensions.MachineProcessingList) == 0)
             {
                 options |= FtpListOption.ForceList;
@@ -202,7 +211,7 @@ namespace Rebex.Net
             list.AddRange(Run(FtpState.Reading, () =>
             {
                 ApplyDataConnectionType();
-                return _client.GetListing(_client.GetWorkingDirectory(), options);
+                return _client.GetListing(null, options);
             }).Select(ToItem));
             return list;
         }

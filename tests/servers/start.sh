@@ -1,0 +1,81 @@
+#!/usr/bin/env bash
+# Starts the local servers the tests and the example use, all on 127.0.0.1, in the background:
+# FTP/FTPS (pyftpdlib), SFTP (OpenSSH's sshd), SOCKS4 (dante), SOCKS5 (microsocks) and HTTP CONNECT
+# (tinyproxy). Their files go to $RFC_STATE (default /tmp/rebexftp-servers). Run as root: it makes the
+# SFTP test users. Ports are the tests' defaults; each can be set through the variable the tests read.
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+state="${RFC_STATE:-/tmp/rebexftp-servers}"
+mkdir -p "$state/ftp" "$state/keys" /run/sshd
+cd "$state"
+
+if [ ! -f cert.pem ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 30 -keyout cert.key -out cert.pem \
+        -subj "/C=CZ/ST=Morava/L=Brno/O=RebexFtpComponent Tests/OU=QA/CN=localhost" \
+        -addext "subjectAltName=DNS:localhost" 2>/dev/null
+fi
+/usr/bin/python3 "$here/ftp_servers.py" --root "$state/ftp" --cert cert.pem --key cert.key \
+    --plain "${RFC_FTP_PORT:-2121}" --phone "${RFC_PHONE_PORT:-2122}" \
+    --ftps "${RFC_FTPS_PORT:-2123}" --ftpsi "${RFC_FTPSI_PORT:-2124}" > ftp.log 2>&1 &
+
+# SFTP: a password user, a user who needs a key and a password, and the anonymous login.
+for user in rfctest rfcboth anonymous; do
+    id "$user" >/dev/null 2>&1 || useradd -m "$user"
+done
+echo "rfctest:secret" | chpasswd
+echo "rfcboth:secret" | chpasswd
+echo "anonymous:anonymous" | chpasswd
+[ -f host_key ] || ssh-keygen -q -t ed25519 -N "" -f host_key
+[ -f keys/id_plain ] || ssh-keygen -q -t rsa -b 2048 -N "" -f keys/id_plain
+[ -f keys/id_locked ] || ssh-keygen -q -t rsa -b 2048 -N "keypass" -f keys/id_locked
+mkdir -p authorized
+cat keys/id_plain.pub keys/id_locked.pub > authorized/rfctest
+cp keys/id_plain.pub authorized/rfcboth
+cat > sshd_config <<CONF
+Port ${RFC_SFTP_PORT:-2222}
+ListenAddress 127.0.0.1
+HostKey $state/host_key
+PidFile $state/sshd.pid
+AuthorizedKeysFile $state/authorized/%u
+StrictModes no
+UsePAM no
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+Subsystem sftp internal-sftp
+Match User rfcboth
+    AuthenticationMethods publickey,password
+CONF
+/usr/sbin/sshd -f sshd_config -E sshd.log
+
+# Proxies.
+cat > sockd.conf <<CONF
+logoutput: $state/sockd.log
+internal: 127.0.0.1 port = ${RFC_SOCKS4_PORT:-1084}
+external: 127.0.0.1
+clientmethod: none
+socksmethod: none
+user.unprivileged: nobody
+client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }
+socks pass { from: 127.0.0.0/8 to: 127.0.0.0/8 }
+CONF
+/usr/sbin/danted -f sockd.conf -D
+microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_PORT:-1085}" > socks5.log 2>&1 &
+microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_AUTH_PORT:-1086}" -u proxyuser -P proxypass > socks5auth.log 2>&1 &
+cat > tinyproxy.conf <<CONF
+Port ${RFC_HTTP_PROXY_PORT:-8888}
+Listen 127.0.0.1
+Timeout 60
+Allow 127.0.0.1
+BasicAuth proxyuser proxypass
+CONF
+tinyproxy -d -c tinyproxy.conf > tinyproxy.log 2>&1 &
+
+# Wait until every port answers.
+for port in "${RFC_FTP_PORT:-2121}" "${RFC_FTPSI_PORT:-2124}" "${RFC_SFTP_PORT:-2222}" "${RFC_SOCKS4_PORT:-1084}" \
+            "${RFC_SOCKS5_PORT:-1085}" "${RFC_SOCKS5_AUTH_PORT:-1086}" "${RFC_HTTP_PROXY_PORT:-8888}"; do
+    for _ in $(seq 50); do
+        (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
+        sleep 0.2
+    done
+done
+echo "servers started; files in $state"
