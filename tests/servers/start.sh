@@ -8,6 +8,11 @@ here="$(cd "$(dirname "$0")" && pwd)"
 state="${RFC_STATE:-/tmp/rebexftp-servers}"
 mkdir -p "$state/ftp" "$state/keys" /run/sshd
 cd "$state"
+# Stop what an earlier run started.
+for pidfile in "$state"/*.pid; do
+    [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null || true
+done
+sleep 0.5
 
 if [ ! -f cert.pem ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 30 -keyout cert.key -out cert.pem \
@@ -17,6 +22,7 @@ fi
 /usr/bin/python3 "$here/ftp_servers.py" --root "$state/ftp" --cert cert.pem --key cert.key \
     --plain "${RFC_FTP_PORT:-2121}" --phone "${RFC_PHONE_PORT:-2122}" \
     --ftps "${RFC_FTPS_PORT:-2123}" --ftpsi "${RFC_FTPSI_PORT:-2124}" > ftp.log 2>&1 &
+echo $! > ftp.pid
 
 # SFTP: a password user, a user who needs a key and a password, and the anonymous login.
 for user in rfctest rfcboth anonymous; do
@@ -45,7 +51,7 @@ Subsystem sftp internal-sftp
 Match User rfcboth
     AuthenticationMethods publickey,password
 CONF
-/usr/sbin/sshd -f sshd_config -E sshd.log
+/usr/sbin/sshd -f "$state/sshd_config" -E sshd.log
 
 # Proxies.
 cat > sockd.conf <<CONF
@@ -58,9 +64,11 @@ user.unprivileged: nobody
 client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }
 socks pass { from: 127.0.0.0/8 to: 127.0.0.0/8 }
 CONF
-/usr/sbin/danted -f sockd.conf -D
+/usr/sbin/danted -f "$state/sockd.conf" -p "$state/danted.pid" -D
 microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_PORT:-1085}" > socks5.log 2>&1 &
+echo $! > socks5.pid
 microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_AUTH_PORT:-1086}" -u proxyuser -P proxypass > socks5auth.log 2>&1 &
+echo $! > socks5auth.pid
 cat > tinyproxy.conf <<CONF
 Port ${RFC_HTTP_PROXY_PORT:-8888}
 Listen 127.0.0.1
@@ -68,7 +76,8 @@ Timeout 60
 Allow 127.0.0.1
 BasicAuth proxyuser proxypass
 CONF
-tinyproxy -d -c tinyproxy.conf > tinyproxy.log 2>&1 &
+tinyproxy -d -c "$state/tinyproxy.conf" > tinyproxy.log 2>&1 &
+echo $! > tinyproxy.pid
 
 # Wait until every port answers.
 for port in "${RFC_FTP_PORT:-2121}" "${RFC_FTPSI_PORT:-2124}" "${RFC_SFTP_PORT:-2222}" "${RFC_SOCKS4_PORT:-1084}" \

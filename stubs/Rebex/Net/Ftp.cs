@@ -65,6 +65,11 @@ namespace Rebex.Net
             _certificateRejected = false;
             Run(FtpState.Processing, () =>
             {
+                if (Proxy.ProxyType == ProxyType.None)
+                {
+                    Dns.GetHostAddresses(serverName); // a name that doesn't resolve fails here, as such
+                }
+
                 try
                 {
                     _client.Connect();
@@ -526,8 +531,10 @@ namespace Rebex.Net
                     return new TlsException(_certificateRejected ? "Server certificate was rejected by the verifier." : tls.Message, tls);
                 case TimeoutException timeout:
                     return new FtpException(timeout.Message, NetworkSessionExceptionStatus.Timeout, null, timeout);
-                case IOException io when io.InnerException is SocketException:
-                    return new FtpException("Connection closed by server: " + io.Message, NetworkSessionExceptionStatus.ConnectionClosed, null, io);
+                case IOException io when io.InnerException != null:
+                    return ToRebexException(io.InnerException);
+                case AggregateException aggregate:
+                    return ToRebexException(aggregate.InnerException);
                 case FluentFTP.Exceptions.FtpException wrapper when wrapper.InnerException != null:
                     return ToRebexException(wrapper.InnerException);
                 case FluentFTP.Exceptions.FtpException other:
