@@ -3,7 +3,7 @@
 # runs the tests. Extra arguments go to dotnet test.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-packages="python3-pyftpdlib python3-openssl openssh-server dante-server microsocks tinyproxy openssl"
+packages="python3-pyftpdlib python3-openssl openssh-server openssh-client microsocks tinyproxy openssl"
 if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the local servers the tests and the example use, all on 127.0.0.1, in the background:
-# FTP/FTPS (pyftpdlib), SFTP (OpenSSH's sshd), SOCKS4 (dante), SOCKS5 (microsocks) and HTTP CONNECT
+# FTP/FTPS (pyftpdlib), SFTP (OpenSSH's sshd), SOCKS4 (ssh -D), SOCKS5 (microsocks) and HTTP CONNECT
 # (tinyproxy). Their files go to $RFC_STATE (default /tmp/rebexftp-servers). Run as root: it makes the
 # SFTP test users. Ports are the tests' defaults; each can be set through the variable the tests read.
 set -euo pipefail
@@ -54,17 +54,11 @@ CONF
 /usr/sbin/sshd -f "$state/sshd_config" -E sshd.log
 
 # Proxies.
-cat > sockd.conf <<CONF
-logoutput: $state/sockd.log
-internal: 127.0.0.1 port = ${RFC_SOCKS4_PORT:-1084}
-external: 127.0.0.1
-clientmethod: none
-socksmethod: none
-user.unprivileged: nobody
-client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }
-socks pass { from: 127.0.0.0/8 to: 127.0.0.0/8 }
-CONF
-/usr/sbin/danted -f "$state/sockd.conf" -p "$state/danted.pid" -D
+# SOCKS4 (and 5) from OpenSSH's dynamic forwarding, logged in with the test key.
+for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/${RFC_SFTP_PORT:-2222}") 2>/dev/null && break; sleep 0.2; done
+ssh -N -D "127.0.0.1:${RFC_SOCKS4_PORT:-1084}" -i keys/id_plain -p "${RFC_SFTP_PORT:-2222}" -o StrictHostKeyChecking=no \
+    -o UserKnownHostsFile=/dev/null -o BatchMode=yes rfctest@127.0.0.1 > socks4.log 2>&1 &
+echo $! > socks4.pid
 microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_PORT:-1085}" > socks5.log 2>&1 &
 echo $! > socks5.pid
 microsocks -i 127.0.0.1 -p "${RFC_SOCKS5_AUTH_PORT:-1086}" -u proxyuser -P proxypass > socks5auth.log 2>&1 &

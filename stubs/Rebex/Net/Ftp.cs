@@ -78,6 +78,8 @@ namespace Rebex.Net
                 {
                     // FluentFTP asks for the working directory last; before Login the server refuses it.
                 }
+
+                _client.Credentials = new NetworkCredential(); // none yet; FluentFTP's log masking reads them
             });
         }
 
@@ -108,7 +110,7 @@ namespace Rebex.Net
         {
             Run(FtpState.Processing, () =>
             {
-                _client.Credentials = new NetworkCredential(userName, password); // for FXP's extra connections too
+                _client.Credentials = new NetworkCredential(userName, password); // FluentFTP reconnects with them
                 var reply = _client.Execute("USER " + userName);
                 if (reply.Type == FtpResponseType.PositiveIntermediate)
                 {
@@ -362,20 +364,21 @@ namespace Rebex.Net
             }
         }
 
+        // Server to server (FXP): the destination listens, the source connects to it and sends.
         public void CopyToAnotherServer(Ftp destination, string sourcePath, string destinationPath)
         {
+            var type = TransferType == FtpTransferType.Ascii ? "TYPE A" : "TYPE I";
             Run(FtpState.Processing, () =>
             {
-                _client.Config.FXPDataType = DataType;
-                ApplyDataConnectionType();
-                var status = _client.TransferFile(sourcePath, destination._client, destinationPath, false, FtpRemoteExists.Overwrite);
-                if (status != FtpStatus.Success)
-                {
-                    throw new FtpException("The server to server transfer failed.", NetworkSessionExceptionStatus.ProtocolError,
-                        ToResponse(_client.LastReply));
-                }
-
-                return status;
+                ThrowIfFailed(destination._client.Execute(type));
+                ThrowIfFailed(_client.Execute(type));
+                var passive = ThrowIfFailed(destination._client.Execute("PASV")).Message;
+                var address = passive.Substring(passive.IndexOf('(') + 1).TrimEnd(')', '.');
+                ThrowIfFailed(_client.Execute("PORT " + address));
+                ThrowIfFailed(destination._client.Execute("STOR " + destinationPath));
+                ThrowIfFailed(_client.Execute("RETR " + sourcePath));
+                ThrowIfFailed(_client.GetReply());
+                ThrowIfFailed(destination._client.GetReply());
             });
         }
 
@@ -436,7 +439,7 @@ namespace Rebex.Net
 
         public FtpChecksumType[] GetSupportedChecksumTypes()
         {
-            return Run(FtpState.Processing, () => _client.HashAlgorithms.HasFlag(FtpHashAlgorithm.CRC)
+            return Run(FtpState.Processing, () => _client.HashAlgorithms.HasFlag(FtpHashAlgorithm.CRC) || _client.HasFeature(FtpCapability.XCRC)
                 ? new[] { FtpChecksumType.Crc32 }
                 : new FtpChecksumType[0]);
         }
