@@ -11,7 +11,7 @@ import argparse
 import zlib
 
 from pyftpdlib.authorizers import DummyAuthorizer
-from pyftpdlib.handlers import FTPHandler, TLS_FTPHandler, proto_cmds
+from pyftpdlib.handlers import FTPHandler, TLS_FTPHandler
 from pyftpdlib.servers import FTPServer
 from pyftpdlib.ioloop import IOLoop
 
@@ -24,7 +24,7 @@ PHONE_REPLIES = {
     'EMT': '200 Transfer state noted.',
 }
 
-COMMANDS = dict(proto_cmds)
+COMMANDS = {}
 COMMANDS['XCRC'] = dict(perm='r', auth=True, arg=True, help='Syntax: XCRC <SP> file-name (CRC-32 of a file).')
 for name in PHONE_REPLIES:
     COMMANDS[name] = dict(perm=None, auth=True, arg=None, help='Syntax: %s (phone-server command).' % name)
@@ -43,7 +43,7 @@ def handler_class(base, phone):
         reply = PHONE_REPLIES[name] if phone else '502 Command not implemented.'
         return lambda self, line=None: self.respond(reply)
 
-    members = {'proto_cmds': COMMANDS, 'ftp_XCRC': crc}
+    members = {'proto_cmds': dict(base.proto_cmds, **COMMANDS), 'ftp_XCRC': crc}
     members.update({'ftp_' + name: phone_command(name) for name in PHONE_REPLIES})
     cls = type(base.__name__ + ('Phone' if phone else 'Plain'), (base,), members)
     original_init = cls.__init__
