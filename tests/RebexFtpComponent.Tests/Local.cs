@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using FtpTransferCore.ClientSettings;
+using Xunit;
+
+// The tests share a few single-process servers (pyftpdlib, ssh -D): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RebexFtpComponent.Tests
 {

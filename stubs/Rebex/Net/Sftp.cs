@@ -191,26 +191,26 @@ namespace Rebex.Net
 
         public void Delete(string path, Rebex.IO.TraversalMode traversalMode)
         {
-            Run(() => Delete(_client.Get(path), traversalMode == Rebex.IO.TraversalMode.Recursive));
+            Run(() => Delete(path, _client.Get(path), traversalMode == Rebex.IO.TraversalMode.Recursive));
         }
 
-        private void Delete(ISftpFile item, bool recursive)
+        private void Delete(string path, ISftpFile item, bool recursive)
         {
             if (!item.IsDirectory)
             {
-                _client.DeleteFile(item.FullName);
+                _client.DeleteFile(path);
                 return;
             }
 
             if (recursive)
             {
-                foreach (var child in _client.ListDirectory(item.FullName).Where(f => f.Name != "." && f.Name != ".."))
+                foreach (var child in _client.ListDirectory(path).Where(f => f.Name != "." && f.Name != ".."))
                 {
-                    Delete(child, true);
+                    Delete(path.TrimEnd('/') + "/" + child.Name, child, true);
                 }
             }
 
-            _client.DeleteDirectory(item.FullName);
+            _client.DeleteDirectory(path);
         }
 
         #endregion
