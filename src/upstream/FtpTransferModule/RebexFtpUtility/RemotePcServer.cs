@@ -55,7 +55,7 @@ namespace RebexFtpComponent
 
         private static bool IsPortUnavailable(System.Runtime.InteropServices.ExternalException socket)
         {
-            return socket?.ErrorCode == AddressAlreadyInUseErrorCode;
+            return (int?)(socket as System.Net.Sockets.SocketException)?.SocketErrorCode == AddressAlreadyInUseErrorCode;
         }
 
         public void StartServer()
