@@ -402,26 +402,9 @@ namespace Rebex.Net
 
         private long Copy(Stream source, Stream target, long length)
         {
-            var buffer = new byte[64 * 1024];
-            long total = 0;
-            while (length < 0 || total < length)
-            {
-                var count = source.Read(buffer, 0, (int)(length < 0 ? buffer.Length : Math.Min(buffer.Length, length - total)));
-                if (count == 0)
-                {
-                    break;
-                }
-
-                target.Write(buffer, 0, count);
-                total += count;
-                TransferProgressChanged?.Invoke(this, new FtpTransferProgressChangedEventArgs(total));
-                if (_abortRequested)
-                {
-                    throw new FtpException("The operation has been aborted.", NetworkSessionExceptionStatus.OperationAborted);
-                }
-            }
-
-            return total;
+            return StreamCopy.Copy(source, target, length,
+                total => TransferProgressChanged?.Invoke(this, new FtpTransferProgressChangedEventArgs(total)),
+                () => _abortRequested ? new FtpException("The operation has been aborted.", NetworkSessionExceptionStatus.OperationAborted) : null);
         }
 
         private FtpDataType DataType => TransferType == FtpTransferType.Ascii ? FtpDataType.ASCII : FtpDataType.Binary;

@@ -264,26 +264,9 @@ namespace Rebex.Net
         private long Copy(Stream source, Stream target, long length)
         {
             _abortRequested = false;
-            var buffer = new byte[32 * 1024];
-            long total = 0;
-            while (length < 0 || total < length)
-            {
-                var count = source.Read(buffer, 0, (int)(length < 0 ? buffer.Length : Math.Min(buffer.Length, length - total)));
-                if (count == 0)
-                {
-                    break;
-                }
-
-                target.Write(buffer, 0, count);
-                total += count;
-                TransferProgressChanged?.Invoke(this, new SftpTransferProgressChangedEventArgs(total));
-                if (_abortRequested)
-                {
-                    throw new SftpException("The operation has been aborted.", NetworkSessionExceptionStatus.OperationAborted);
-                }
-            }
-
-            return total;
+            return StreamCopy.Copy(source, target, length,
+                total => TransferProgressChanged?.Invoke(this, new SftpTransferProgressChangedEventArgs(total)),
+                () => _abortRequested ? new SftpException("The operation has been aborted.", NetworkSessionExceptionStatus.OperationAborted) : null);
         }
 
         #endregion
