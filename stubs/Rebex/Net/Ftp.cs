@@ -58,7 +58,7 @@ namespace Rebex.Net
             _client.Config.EncryptionMode = encryption;
             _client.Config.ConnectTimeout = _client.Config.ReadTimeout = Timeout;
             _client.Config.DataConnectionConnectTimeout = _client.Config.DataConnectionReadTimeout = Timeout;
-            _client.LegacyLogger = OnLog; _client.Config.LogToConsole = Environment.GetEnvironmentVariable("RFC_DEBUG") != null;
+            _client.LegacyLogger = OnLog;
             _client.ValidateCertificate += OnValidateCertificate;
             _serverName = serverName;
             _acceptedCertificate = null;
