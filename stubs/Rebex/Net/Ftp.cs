@@ -331,12 +331,12 @@ namespace Rebex.Net
         {
             return Transfer(FtpState.Sending, () => remoteOffset > 0
                 ? _client.OpenAppend(remotePath, DataType, false)
-                : _client.OpenWrite(remotePath, DataType, false), sourceStream, length, true);
+                : _client.OpenWrite(remotePath, DataType, false), remote => Copy(sourceStream, remote, length));
         }
 
         public long AppendFile(Stream sourceStream, string remotePath, long length)
         {
-            return Transfer(FtpState.Sending, () => _client.OpenAppend(remotePath, DataType, false), sourceStream, length, true);
+            return Transfer(FtpState.Sending, () => _client.OpenAppend(remotePath, DataType, false), remote => Copy(sourceStream, remote, length));
         }
 
         public long GetFile(string remotePath, string localPath)
@@ -346,22 +346,15 @@ namespace Rebex.Net
 
         public long GetFile(string remotePath, string localPath, long remoteOffset, long localOffset)
         {
-            Stream target = null;
-            try
+            return Transfer(FtpState.Reading, () => _client.OpenRead(remotePath, DataType, remoteOffset, false), remote =>
             {
-                return Transfer(FtpState.Reading, () => _client.OpenRead(remotePath, DataType, remoteOffset, false), null, -1, false,
-                    () =>
-                    {
-                        target = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write);
-                        target.SetLength(localOffset);
-                        target.Seek(localOffset, SeekOrigin.Begin);
-                        return target;
-                    });
-            }
-            finally
-            {
-                target?.Dispose();
-            }
+                using (var target = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write))
+                {
+                    target.SetLength(localOffset);
+                    target.Seek(localOffset, SeekOrigin.Begin);
+                    return Copy(remote, target, -1);
+                }
+            });
         }
 
         // Server to server (FXP): the destination listens, the source connects to it and sends.
@@ -382,8 +375,8 @@ namespace Rebex.Net
             });
         }
 
-        private long Transfer(FtpState state, Func<Stream> openRemote, Stream local, long length, bool upload,
-            Func<Stream> openLocal = null)
+        // Opens the data stream, copies through it, and reads the server's final reply.
+        private long Transfer(FtpState state, Func<Stream> openRemote, Func<Stream, long> copy)
         {
             return Run(state, () =>
             {
@@ -392,7 +385,7 @@ namespace Rebex.Net
                 long total;
                 using (var remote = openRemote())
                 {
-                    total = upload ? Copy(local, remote, length) : Copy(remote, openLocal(), length);
+                    total = copy(remote);
                 }
 
                 ThrowIfFailed(_client.GetReply());

@@ -142,12 +142,25 @@ namespace Rebex.Net
 
         public bool FileExists(string path)
         {
-            return Run(() => _client.Exists(path) && !_client.Get(path).IsDirectory);
+            return Run(() => IsDirectory(path) == false);
         }
 
         public bool DirectoryExists(string path)
         {
-            return Run(() => _client.Exists(path) && _client.Get(path).IsDirectory);
+            return Run(() => IsDirectory(path) == true);
+        }
+
+        // Whether the item is a directory; null where nothing stands at the path.
+        private bool? IsDirectory(string path)
+        {
+            try
+            {
+                return _client.Get(path).IsDirectory;
+            }
+            catch (SftpPathNotFoundException)
+            {
+                return null;
+            }
         }
 
         public long GetFileLength(string path)
