@@ -7,8 +7,9 @@ namespace FtpTransferCore.FtpComponentContract
 
         public const string SdCardPermissionError = "SD card permission denied";
 
-        // Ports the remote-PC server tries in turn; SftpComponent scans them in the same order.
-        public static readonly int[] RemotePcServerPorts = { 36022, 36023, 36024, 36025, 36026 };
+        // Ports the remote-PC server tries in turn; SftpComponent scans them in the same order. They lie
+        // below Linux's ephemeral range, where a connect to a closed port can meet itself.
+        public static readonly int[] RemotePcServerPorts = { 30022, 30023, 30024, 30025, 30026 };
 
         // SftpComponent replaces the first with the second: remote paths travel with '/'.
         public const string PathSeparatorSlash = "\\";

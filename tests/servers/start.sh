@@ -40,7 +40,7 @@ cp keys/id_plain.pub authorized/rfcboth
 cat > sshd_config <<CONF
 Port ${RFC_SFTP_PORT:-2222}
 # The last of the remote-PC server's ports, where SftpComponent's port scan ends.
-Port 36026
+Port 30026
 ListenAddress 127.0.0.1
 HostKey $state/host_key
 PidFile $state/sshd.pid
