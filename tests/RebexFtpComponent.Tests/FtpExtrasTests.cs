@@ -57,12 +57,16 @@ namespace RebexFtpComponent.Tests
                 : proxy == "socks5auth" ? Local.Socks5AuthPort : Local.HttpProxyPort;
             var settings = auth ? ThroughProxy(type, port, "proxyuser", "proxypass") : ThroughProxy(type, port);
             var folder = Local.NewFtpFolder();
+            var file = Local.NewFile(300000);
             using (var ftp = new FtpComponent(settings))
             {
                 ftp.CheckProxySettings(settings);
                 ftp.OpenConnection();
-                ftp.UploadFile(Local.NewFile(5000), folder + "/p.bin");
+                ftp.UploadFile(file, folder + "/p.bin");
                 Assert.Equal("p.bin", Assert.Single(ftp.GetDirectoryListing(folder)).Name);
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Local.LocalPath(folder + "/p.bin")));
+                ftp.DownloadFile(folder + "/p.bin", file + ".d");
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(file + ".d"));
             }
         }
 
@@ -77,6 +81,9 @@ namespace RebexFtpComponent.Tests
             Assert.Throws<WrongProxyCredentialsException>(() => new FtpComponent(socks).OpenConnection());
             var http = ThroughProxy(ProxyConnectionType.Http, Local.HttpProxyPort);
             Assert.Throws<WrongProxyCredentialsException>(() => new FtpComponent(http).CheckProxySettings(http));
+            http = ThroughProxy(ProxyConnectionType.Http, Local.HttpProxyPort, "proxyuser", "wrong");
+            Assert.Throws<WrongProxyCredentialsException>(() => new FtpComponent(http).OpenConnection());
+            Assert.Throws<FtpException>(() => new FtpComponent(ThroughProxy(ProxyConnectionType.Ftp, Local.ClosedPort)).OpenConnection());
         }
 
         [Fact]
@@ -138,6 +145,12 @@ namespace RebexFtpComponent.Tests
                 ftp.MobileProgressChanged += (s, e) => Task.Run(() => ftp.AbortTransfer()).Wait();
                 Assert.Throws<OperationAbortedException>(() => ftp.UploadMobileFile(Local.NewFile(3000000), folder + "/a.bin"));
                 Assert.True(new FileInfo(Local.LocalPath(folder + "/a.bin")).Length < 3000000);
+
+                // Aborted in the middle of a chunk: the next commands read their own replies.
+                ftp.CommandSent += (s, e) => { if (e.Command.StartsWith("STOR")) ftp.AbortTransfer(); };
+                Assert.Throws<OperationAbortedException>(() => ftp.UploadMobileFile(Local.NewFile(3000000), folder + "/b.bin"));
+                ftp.KeepAlive();
+                Assert.Contains(ftp.GetDirectoryListing(folder), item => item.Name == "b.bin");
             }
         }
 

@@ -100,6 +100,9 @@ namespace RebexFtpComponent.Tests
                 Assert.Equal(77, ftp.GetFileSize(folder + "/f.bin"));
                 Assert.Equal(modified, ftp.GetFileLastModifiedDateTime(folder + "/f.bin"));
                 Assert.NotNull(ftp.GetDirLastModifiedDateTime("/", folder.Substring(1)));
+                ftp.ChangeWorkingDirectory(folder);
+                ftp.ChangeWorkingDirectory("..");
+                Assert.Equal("/", ftp.GetCurrentDirectory());
             }
         }
 
@@ -183,10 +186,15 @@ namespace RebexFtpComponent.Tests
                 Assert.False(Directory.Exists(local + "/new"));
 
                 Directory.CreateDirectory(local + "/tree/deep");
+                Directory.CreateDirectory(local + "/keep");
                 File.WriteAllText(local + "/tree/deep/.hidden", "x");
+                File.WriteAllText(local + "/keep/precious.bin", "x");
+                File.CreateSymbolicLink(local + "/tree/file link", "../keep/precious.bin");
+                File.CreateSymbolicLink(local + "/tree/folder link", "../keep");
                 ftp.ChangeWorkingDirectory(folder);
                 ftp.DeleteDirectoryRecursively(folder + "/tree");
                 Assert.False(Directory.Exists(local + "/tree"));
+                Assert.True(File.Exists(local + "/keep/precious.bin"));
             }
         }
 
@@ -221,6 +229,9 @@ namespace RebexFtpComponent.Tests
             var unknown = Local.Ftp(Local.FtpPort);
             unknown.Host = "no-such-host.invalid";
             Assert.Throws<HostNameResolutionFailedException>(() => Open(unknown));
+            unknown.Host = "";
+            Assert.Throws<ArgumentException>(() => Open(unknown));
+            Assert.Throws<FtpException>(() => Open(Local.Ftp(Local.ClosedPort)));
         }
     }
 }

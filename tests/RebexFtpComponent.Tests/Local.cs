@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using FtpTransferCore.ClientSettings;
 using Xunit;
 
@@ -23,6 +24,15 @@ namespace RebexFtpComponent.Tests
         public static readonly int Socks5Port = Port("RFC_SOCKS5_PORT", 1085);
         public static readonly int Socks5AuthPort = Port("RFC_SOCKS5_AUTH_PORT", 1086);
         public static readonly int HttpProxyPort = Port("RFC_HTTP_PROXY_PORT", 8888);
+        public static readonly int HttpPort = Port("RFC_HTTP_PORT", 8080);
+        public static readonly int ClosedPort = Port("RFC_CLOSED_PORT", 1); // nothing listens there
+
+        // ExceptionConverter's internet check asks the local HTTP server instead of a public one.
+        [ModuleInitializer]
+        internal static void PointTheInternetCheckHere()
+        {
+            ExceptionConverter.InternetCheckAddress = $"http://{Host}:{HttpPort}/";
+        }
 
         public static FtpConnectionSettings Ftp(int port, string password = "secret")
         {

@@ -91,10 +91,7 @@ namespace RebexFtpComponent.Tests
             var sftp = new SftpComponent(Local.Sftp());
             sftp.ValidateFingerprint += (s, e) => seen.Add(e.Fingerprint);
 
-            // ServerFingerprintRejectedException, or InternetNotAvailableException where the converter's
-            // internet check answers first (a machine without internet).
-            var error = Assert.ThrowsAny<Exception>(() => sftp.OpenConnection());
-            Assert.True(error is ServerFingerprintRejectedException || error is InternetNotAvailableException, error.ToString());
+            Assert.Throws<ServerFingerprintRejectedException>(() => sftp.OpenConnection());
             Assert.False(sftp.IsConnectionOpen());
             Assert.Equal(new[] { expected }, seen);
         }
@@ -143,6 +140,12 @@ namespace RebexFtpComponent.Tests
                 sftp.ResumeFileDownload(folder + "/u.bin", file + ".d", 90000);
                 Assert.Equal(bytes, File.ReadAllBytes(file + ".d"));
 
+                sftp.ChangeWorkingDirectory(folder);
+                sftp.UploadFile(file, "rel.bin");
+                Assert.Equal(bytes, File.ReadAllBytes(folder + "/rel.bin"));
+                sftp.DownloadFile("rel.bin", file + ".r");
+                Assert.Equal(bytes, File.ReadAllBytes(file + ".r"));
+
                 sftp.TransferProgressChanged += (s, e) => Task.Run(() => sftp.AbortTransfer()).Wait();
                 Assert.Throws<OperationAbortedException>(() => sftp.UploadFile(file, folder + "/a.bin"));
                 Assert.True(new FileInfo(folder + "/a.bin").Length < bytes.Length);
@@ -184,6 +187,9 @@ namespace RebexFtpComponent.Tests
                 sftp.SetUnixFilePermissions(items["f.bin"], new UnixFilePermissions(Convert.ToInt32("640", 8)));
                 Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(folder + "/f.bin"));
 
+                sftp.DeleteFile(folder + "/link");
+                Assert.False(File.Exists(folder + "/link"));
+                Assert.True(File.Exists(folder + "/f.bin"));
                 sftp.Rename(folder + "/f.bin", folder + "/h.bin");
                 sftp.Move(folder + "/h.bin", folder + "/sub/h.bin");
                 Assert.True(File.Exists(folder + "/sub/h.bin"));
@@ -193,9 +199,11 @@ namespace RebexFtpComponent.Tests
                 sftp.DeleteDirectory(folder + "/empty");
                 Assert.False(Directory.Exists(folder + "/empty"));
                 sftp.KeepAlive();
-                File.Delete(folder + "/link"); // SSH.NET resolves a link's path to its target before removing
+                File.WriteAllText(folder + ".keep", "x");
+                File.CreateSymbolicLink(folder + "/sub/outside", folder + ".keep");
                 sftp.DeleteDirectoryRecursively(folder);
                 Assert.False(Directory.Exists(folder));
+                Assert.True(File.Exists(folder + ".keep"));
             }
         }
 
@@ -205,10 +213,27 @@ namespace RebexFtpComponent.Tests
             Assert.Throws<WrongFtpCredentialsException>(() => Open(Local.Sftp(password: "wrong")));
             Assert.Throws<PrivateKeyNotFoundException>(() => Open(WithKey("rfctest", "no-such-key", null, false)));
 
-            // IncorrectPrivateKeyDetailsException, or InternetNotAvailableException where the converter's
-            // internet check answers first (a machine without internet).
-            var error = Assert.ThrowsAny<Exception>(() => Open(WithKey("rfctest", "id_locked", "wrong", false)));
-            Assert.True(error is IncorrectPrivateKeyDetailsException || error is InternetNotAvailableException, error.ToString());
+            Assert.Throws<IncorrectPrivateKeyDetailsException>(() => Open(WithKey("rfctest", "id_locked", "wrong", false)));
+        }
+
+        [Fact]
+        public void MissingFile_IsUnavailable_UnlessTheInternetCheckFails()
+        {
+            using (var sftp = Open())
+            {
+                var missing = sftp.RootDirectory + "/no-such-file.bin";
+                Assert.Throws<FileOrFolderUnavailableException>(() => sftp.DownloadFile(missing, Local.NewFile(1)));
+                var address = ExceptionConverter.InternetCheckAddress;
+                ExceptionConverter.InternetCheckAddress = $"http://{Local.Host}:{Local.ClosedPort}/";
+                try
+                {
+                    Assert.Throws<InternetNotAvailableException>(() => sftp.DownloadFile(missing, Local.NewFile(1)));
+                }
+                finally
+                {
+                    ExceptionConverter.InternetCheckAddress = address;
+                }
+            }
         }
     }
 }

@@ -43,7 +43,13 @@ def handler_class(base, phone):
         reply = PHONE_REPLIES[name] if phone else '502 Command not implemented.'
         return lambda self, line=None: self.respond(reply)
 
-    members = {'proto_cmds': dict(base.proto_cmds, **COMMANDS), 'ftp_XCRC': crc}
+    def pre_process_command(self, line, cmd, arg):
+        # "LIST -a PATH" lists PATH, as other servers take it; pyftpdlib takes only a bare "-a".
+        if cmd == 'LIST' and arg.startswith('-') and ' ' in arg:
+            arg = arg.split(' ', 1)[1]
+        base.pre_process_command(self, line, cmd, arg)
+
+    members = {'proto_cmds': dict(base.proto_cmds, **COMMANDS), 'ftp_XCRC': crc, 'pre_process_command': pre_process_command}
     members.update({'ftp_' + name: phone_command(name) for name in PHONE_REPLIES})
     cls = type(base.__name__ + ('Phone' if phone else 'Plain'), (base,), members)
     original_init = cls.__init__

@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the local servers the tests and the example use, all on 127.0.0.1, in the background:
-# FTP/FTPS (pyftpdlib), SFTP (OpenSSH's sshd), SOCKS4 (ssh -D), SOCKS5 (microsocks) and HTTP CONNECT
-# (tinyproxy). Their files go to $RFC_STATE (default /tmp/rebexftp-servers). Run as root: it makes the
-# SFTP test users. Ports are the tests' defaults; each can be set through the variable the tests read.
+# FTP/FTPS (pyftpdlib), SFTP (OpenSSH's sshd), SOCKS4 (ssh -D), SOCKS5 (microsocks), HTTP CONNECT
+# (tinyproxy) and plain HTTP (python3's http.server). Their files go to $RFC_STATE (default
+# /tmp/rebexftp-servers). Run as root: it makes the SFTP test users. Ports are the tests' defaults;
+# each can be set through the variable the tests read.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${RFC_STATE:-/tmp/rebexftp-servers}"
@@ -75,9 +76,14 @@ CONF
 tinyproxy -d -c "$state/tinyproxy.conf" > tinyproxy.log 2>&1 &
 echo $! > tinyproxy.pid
 
+# A plain HTTP server on this machine, which the tests point ExceptionConverter's internet check at.
+mkdir -p www
+/usr/bin/python3 -m http.server --bind 127.0.0.1 --directory "$state/www" "${RFC_HTTP_PORT:-8080}" > http.log 2>&1 &
+echo $! > http.pid
+
 # Wait until every port answers.
 for port in "${RFC_FTP_PORT:-2121}" "${RFC_FTPSI_PORT:-2124}" "${RFC_SFTP_PORT:-2222}" "${RFC_SOCKS4_PORT:-1084}" \
-            "${RFC_SOCKS5_PORT:-1085}" "${RFC_SOCKS5_AUTH_PORT:-1086}" "${RFC_HTTP_PROXY_PORT:-8888}"; do
+            "${RFC_SOCKS5_PORT:-1085}" "${RFC_SOCKS5_AUTH_PORT:-1086}" "${RFC_HTTP_PROXY_PORT:-8888}" "${RFC_HTTP_PORT:-8080}"; do
     for _ in $(seq 50); do
         (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break
         sleep 0.2

@@ -37,6 +37,9 @@ namespace RebexFtpComponent
             ErrorsForServerBusySituation.Add("too fast".ToLower());
         }
 
+        // The address that the internet check asks; a setting, so that a caller can point it elsewhere.
+        public static string InternetCheckAddress { get; set; } = "https://g.co/kgs/vFdzB4";
+
         private static readonly List<string> ErrorsForServerBusySituation = new List<string>(); // To fire  MaxConnectionLimitReachedException whenever server fires errors - client is downloading too fast, upload too fast etc..
 
         #endregion
@@ -190,7 +193,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                var request = WebRequest.Create("https://g.co/kgs/vFdzB4");
+                var request = WebRequest.Create(InternetCheckAddress);
                 var response = request.GetResponse();
                 response.Close();
                 return false;

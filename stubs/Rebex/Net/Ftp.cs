@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using FluentFTP;
+using FluentFTP.Client.BaseClient;
 using FluentFTP.Exceptions;
 using FluentFTP.Proxy.SyncProxy;
 using Rebex.Security.Certificates;
@@ -52,6 +53,11 @@ namespace Rebex.Net
 
         private void Connect(string serverName, int serverPort, FtpEncryptionMode encryption)
         {
+            if (string.IsNullOrEmpty(serverName))
+            {
+                throw new ArgumentException("The server name is empty.", nameof(serverName));
+            }
+
             _client?.Dispose();
             _client = CreateClient(serverName, serverPort);
             _client.Credentials = null; // Login is a step of its own
@@ -78,6 +84,10 @@ namespace Rebex.Net
                 {
                     // FluentFTP asks for the working directory last; before Login the server refuses it.
                 }
+                catch (IOException ex) when (!_client.IsConnected && ex.InnerException == null)
+                {
+                    throw new FtpException(ex.Message, NetworkSessionExceptionStatus.ConnectFailure, null, ex);
+                }
 
                 _client.Credentials = new NetworkCredential(); // none yet; FluentFTP's log masking reads them
             });
@@ -96,13 +106,33 @@ namespace Rebex.Net
             switch (Proxy.ProxyType)
             {
                 case ProxyType.Socks4:
-                    return new FtpClientSocks4Proxy(profile);
+                    return new Socks4Client(profile);
                 case ProxyType.Socks5:
                     return new FtpClientSocks5Proxy(profile);
                 case ProxyType.HttpConnect:
                     return new FtpClientHttp11Proxy(profile);
                 default:
                     return new FtpClient(host, port);
+            }
+        }
+
+        // FluentFTP's SOCKS4 client reads 2 of the proxy's 8 reply bytes, and the other 6 only on the
+        // control connection; a data connection reads them here, before the data.
+        private class Socks4Client : FtpClientSocks4Proxy
+        {
+            public Socks4Client(FtpProxyProfile profile) : base(profile)
+            {
+            }
+
+            protected override BaseFtpClient Create()
+            {
+                return new Socks4Client(Proxy);
+            }
+
+            protected override void Connect(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions)
+            {
+                base.Connect(stream, host, port, ipVersions);
+                stream.ReadExactly(new byte[6]);
             }
         }
 
@@ -198,29 +228,38 @@ namespace Rebex.Net
 
         public void ChangeDirectory(string path)
         {
-            Run(FtpState.Processing, () => _client.SetWorkingDirectory(path));
+            Run(FtpState.Processing, () => ThrowIfFailed(_client.Execute("CWD " + path))); // as given: ".." goes up
         }
 
         public FtpItemCollection GetList()
         {
-            var options = FtpListOption.NoPath; // "LIST -a" of the working directory
-            if ((EnabledExtensions & FtpExtensions.MachineProcessingList) == 0)
-            {
-                options |= FtpListOption.ForceList;
-            }
-
-            if (Settings.ForceListHiddenFiles)
-            {
-                options |= FtpListOption.AllFiles;
-            }
-
             var list = new FtpItemCollection();
             list.AddRange(Run(FtpState.Reading, () =>
             {
                 ApplyDataConnectionType();
-                return _client.GetListing(null, options);
+                return _client.GetListing(null, ListOptions | FtpListOption.NoPath); // of the working directory
             }).Select(ToItem));
             return list;
+        }
+
+        // LIST unless MLSD is enabled, with "-a" where the settings ask for hidden files.
+        private FtpListOption ListOptions
+        {
+            get
+            {
+                var options = FtpListOption.Auto;
+                if ((EnabledExtensions & FtpExtensions.MachineProcessingList) == 0)
+                {
+                    options |= FtpListOption.ForceList;
+                }
+
+                if (Settings.ForceListHiddenFiles)
+                {
+                    options |= FtpListOption.AllFiles;
+                }
+
+                return options;
+            }
         }
 
         Rebex.IO.FileSystemItem IFtp.GetInfo(string path, bool failIfNotFound)
@@ -304,7 +343,29 @@ namespace Rebex.Net
                 return;
             }
 
-            Run(FtpState.Processing, () => _client.DeleteDirectory(path));
+            Run(FtpState.Processing, () =>
+            {
+                ApplyDataConnectionType();
+                DeleteTree(path);
+            });
+        }
+
+        // Deletes the folder's files and links (a link as the link, never through it), its folders, then itself.
+        private void DeleteTree(string path)
+        {
+            foreach (var item in _client.GetListing(path, ListOptions))
+            {
+                if (item.Type == FtpObjectType.Directory)
+                {
+                    DeleteTree(item.FullName);
+                }
+                else
+                {
+                    ThrowIfFailed(_client.Execute("DELE " + item.FullName));
+                }
+            }
+
+            ThrowIfFailed(_client.Execute("RMD " + path));
         }
 
         public void Rename(string fromPath, string toPath)
@@ -385,7 +446,16 @@ namespace Rebex.Net
                 long total;
                 using (var remote = openRemote())
                 {
-                    total = copy(remote);
+                    try
+                    {
+                        total = copy(remote);
+                    }
+                    catch (FtpException) when (_abortRequested)
+                    {
+                        remote.Dispose();
+                        _client.GetReply(); // the aborted transfer's own reply: the next command reads its own
+                        throw;
+                    }
                 }
 
                 ThrowIfFailed(_client.GetReply());

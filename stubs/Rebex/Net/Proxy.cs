@@ -199,7 +199,7 @@ namespace Rebex.Net
             }
 
             var status = head.ToString().Split(' ')[1];
-            if (status == "407")
+            if (status == "407" || status == "401") // tinyproxy answers a wrong password with 401
             {
                 throw new ProxySocketException(CredentialsRefused, NetworkSessionExceptionStatus.ProtocolFailure);
             }

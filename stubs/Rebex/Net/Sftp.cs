@@ -194,7 +194,7 @@ namespace Rebex.Net
 
         public void DeleteFile(string path)
         {
-            Run(() => _client.DeleteFile(path));
+            Run(() => GetEntry(path).Delete());
         }
 
         public void Rename(string fromPath, string toPath)
@@ -204,26 +204,35 @@ namespace Rebex.Net
 
         public void Delete(string path, Rebex.IO.TraversalMode traversalMode)
         {
-            Run(() => Delete(path, _client.Get(path), traversalMode == Rebex.IO.TraversalMode.Recursive));
+            Run(() => Delete(GetEntry(path), traversalMode == Rebex.IO.TraversalMode.Recursive));
         }
 
-        private void Delete(string path, ISftpFile item, bool recursive)
+        // Removes the item itself, a link as the link (its listing's path is not resolved to the target).
+        private void Delete(ISftpFile item, bool recursive)
         {
-            if (!item.IsDirectory)
+            if (item.IsDirectory && recursive)
             {
-                _client.DeleteFile(path);
-                return;
-            }
-
-            if (recursive)
-            {
-                foreach (var child in _client.ListDirectory(path).Where(f => f.Name != "." && f.Name != ".."))
+                foreach (var child in _client.ListDirectory(item.FullName).Where(f => f.Name != "." && f.Name != ".."))
                 {
-                    Delete(path.TrimEnd('/') + "/" + child.Name, child, true);
+                    Delete(child, true);
                 }
             }
 
-            _client.DeleteDirectory(path);
+            item.Delete();
+        }
+
+        // The item as its folder lists it: SSH.NET's calls by path resolve a link to its target first.
+        private ISftpFile GetEntry(string path)
+        {
+            var slash = path.LastIndexOf('/');
+            var folder = slash < 0 ? "." : slash == 0 ? "/" : path.Substring(0, slash);
+            return _client.ListDirectory(folder).FirstOrDefault(f => f.Name == path.Substring(slash + 1)) ?? _client.Get(path);
+        }
+
+        // SSH.NET's Open sends a relative path as given, and the server takes it from the login folder.
+        private string GetFullPath(string path)
+        {
+            return path.StartsWith("/") ? path : _client.WorkingDirectory.TrimEnd('/') + "/" + path;
         }
 
         #endregion
@@ -240,7 +249,7 @@ namespace Rebex.Net
             return Run(() =>
             {
                 using (var local = File.OpenRead(localPath))
-                using (var remote = _client.Open(remotePath, remoteOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write))
+                using (var remote = _client.Open(GetFullPath(remotePath), remoteOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write))
                 {
                     local.Seek(localOffset, SeekOrigin.Begin);
                     remote.Seek(remoteOffset, SeekOrigin.Begin);
@@ -258,7 +267,7 @@ namespace Rebex.Net
         {
             return Run(() =>
             {
-                using (var remote = _client.Open(remotePath, FileMode.Open, FileAccess.Read))
+                using (var remote = _client.Open(GetFullPath(remotePath), FileMode.Open, FileAccess.Read))
                 using (var local = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     remote.Seek(remoteOffset, SeekOrigin.Begin);
