@@ -226,7 +226,8 @@ namespace Rebex.Net
         {
             var slash = path.LastIndexOf('/');
             var folder = slash < 0 ? "." : slash == 0 ? "/" : path.Substring(0, slash);
-            return _client.ListDirectory(folder).FirstOrDefault(f => f.Name == path.Substring(slash + 1)) ?? _client.Get(path);
+            var name = path.Substring(slash + 1);
+            return _client.ListDirectory(folder).FirstOrDefault(f => f.Name == name) ?? _client.Get(path);
         }
 
         // SSH.NET's Open sends a relative path as given, and the server takes it from the login folder.
