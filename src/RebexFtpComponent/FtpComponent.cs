@@ -1498,7 +1498,7 @@ namespace RebexFtpComponent
                     _ftp.SendCommand("testsd");
                     var commandResponse = _ftp.ReadResponse();
                     return (commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"));
-                }).Result;
+                }).GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -1516,8 +1516,8 @@ namespace RebexFtpComponent
                     // Send command to request permission to read SD card.
                     _ftp.SendCommand("reqsd");
                     var commandResponse = _ftp.ReadResponse();
-                    return (commandResponse.Code == 360) || (!commandResponse.Description.ToLower().StartsWith(Constants.SdCardPermissionError.ToLower())) || (commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"));
-                }).Result;
+                    return (commandResponse.Code == 360) || (!commandResponse.Description.ToLower().StartsWith(Constants.SdCardPermissionError.ToLower()) && ((commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"))));
+                }).GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -1536,7 +1536,7 @@ namespace RebexFtpComponent
                     _ftp.SendCommand("checksdmounted");
                     var commandResponse = _ftp.ReadResponse();
                     return (commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"));
-                }).Result;
+                }).GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -1555,7 +1555,7 @@ namespace RebexFtpComponent
                     _ftp.SendCommand("setoptsd " + RemoveLineBreaks(info));
                     var commandResponse = _ftp.ReadResponse();
                     return (commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"));
-                }).Result;
+                }).GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -1573,7 +1573,7 @@ namespace RebexFtpComponent
                     _ftp.SendCommand("emt " + RemoveLineBreaks(filename));
                     var commandResponse = _ftp.ReadResponse();
                     return (commandResponse.Code != 502) || (!commandResponse.Description.StartsWith("Command not implemented"));
-                }).Result;
+                }).GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {

@@ -171,13 +171,31 @@ namespace RebexFtpComponent.Tests
                     Assert.Equal(known, ftp.IsSDCardAvailable());
                     Assert.Equal(known, ftp.SendGeneralInformation("info"));
                     Assert.Equal(known, ftp.InformTransferManuallyStopped("TransferFilesManuallyStopped-[\"a\"]-"));
-                    Assert.True(ftp.RequestSDCardPermission());
+                    Assert.Equal(known, ftp.RequestSDCardPermission());
                 }
 
                 var commands = new List<string>();
                 phone.CommandSent += (s, e) => commands.Add(e.Command);
                 phone.SendFileSize(1234, "/dir/file.bin");
                 Assert.Contains("SIZE 1234 file.bin", commands);
+            }
+
+            var anonymous = Local.Ftp(Local.PhonePort);
+            anonymous.UseAnonymousCredential = true;
+            using (var refused = new FtpComponent(anonymous))
+            {
+                refused.OpenConnection();
+                Assert.False(refused.RequestSDCardPermission());
+            }
+
+            // Without a connection each command throws what the other commands throw, not a wrapper.
+            var unconnected = new FtpComponent(Local.Ftp(Local.ClosedPort));
+            Assert.Throws<FtpException>(() => unconnected.OpenConnection());
+            Assert.Throws<IOException>(() => unconnected.IsAndroidVersionSupportSDCard());
+            foreach (var command in new Func<bool>[] { unconnected.IsSDCardPermission, unconnected.RequestSDCardPermission,
+                unconnected.IsSDCardAvailable, () => unconnected.SendGeneralInformation("i"), () => unconnected.InformTransferManuallyStopped("f") })
+            {
+                Assert.Throws<IOException>(() => command());
             }
         }
     }

@@ -232,6 +232,10 @@ namespace RebexFtpComponent.Tests
             unknown.Host = "";
             Assert.Throws<ArgumentException>(() => Open(unknown));
             Assert.Throws<FtpException>(() => Open(Local.Ftp(Local.ClosedPort)));
+            using (Open(Local.Ftp(Local.BusyPort)))
+            {
+                Assert.Throws<MaxConnectionLimitReachedException>(() => Open(Local.Ftp(Local.BusyPort)));
+            }
         }
     }
 }

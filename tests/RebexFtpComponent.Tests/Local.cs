@@ -19,6 +19,7 @@ namespace RebexFtpComponent.Tests
         public static readonly int PhonePort = Port("RFC_PHONE_PORT", 2122);
         public static readonly int FtpsPort = Port("RFC_FTPS_PORT", 2123);
         public static readonly int FtpsImplicitPort = Port("RFC_FTPSI_PORT", 2124);
+        public static readonly int BusyPort = Port("RFC_BUSY_PORT", 2125); // one connection at a time
         public static readonly int SftpPort = Port("RFC_SFTP_PORT", 2222);
         public static readonly int Socks4Port = Port("RFC_SOCKS4_PORT", 1084);
         public static readonly int Socks5Port = Port("RFC_SOCKS5_PORT", 1085);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
 using FtpTransferCore.FtpComponentContract;
 using Rebex.Net;
 using Rebex.Net.Servers;
@@ -54,6 +55,11 @@ namespace RebexFtpComponent.Tests
                 "RebexFtpComponent Tests 7.0", "RemotePcServer.key");
             Assert.StartsWith("-----BEGIN PRIVATE KEY-----", File.ReadAllText(key));
             Assert.NotNull(new SshPrivateKey(key, string.Empty));
+            using (var rsa = RSA.Create())
+            {
+                rsa.ImportFromPem(File.ReadAllText(key));
+                Assert.Equal(3072, rsa.KeySize);
+            }
 
             Assert.False(Accepts(ports[1]));
             server.StartServer();

@@ -5,6 +5,7 @@ One process serves, all on 127.0.0.1:
   phone   FTP that answers the phone-server commands as a phone's server does
   ftps    FTP with explicit TLS (AUTH TLS)
   ftpsi   FTP with implicit TLS
+  busy    plain FTP that takes one connection at a time and turns the next away with 421
 Each of them answers XCRC with the CRC-32 of a file.
 """
 import argparse
@@ -23,6 +24,8 @@ PHONE_REPLIES = {
     'SETOPTSD': '200 Information noted.',
     'EMT': '200 Transfer state noted.',
 }
+# What the phone answers the anonymous user, who has not been given the SD card permission.
+ANONYMOUS_REPLIES = {'REQSD': '550 SD card permission denied.'}
 
 COMMANDS = {}
 COMMANDS['XCRC'] = dict(perm='r', auth=True, arg=True, help='Syntax: XCRC <SP> file-name (CRC-32 of a file).')
@@ -41,7 +44,12 @@ def crc(handler, path):
 def handler_class(base, phone):
     def phone_command(name):
         reply = PHONE_REPLIES[name] if phone else '502 Command not implemented.'
-        return lambda self, line=None: self.respond(reply)
+        return lambda self, line=None: self.respond(
+            ANONYMOUS_REPLIES.get(name, reply) if phone and self.username == 'anonymous' else reply)
+
+    def handle_max_cons_per_ip(self):
+        self.respond_w_warning('421 Maximum connection limit reached.')
+        self.close_when_done()
 
     def pre_process_command(self, line, cmd, arg):
         # "LIST -a PATH" lists PATH, as other servers take it; pyftpdlib takes only a bare "-a".
@@ -49,7 +57,8 @@ def handler_class(base, phone):
             arg = arg.split(' ', 1)[1]
         base.pre_process_command(self, line, cmd, arg)
 
-    members = {'proto_cmds': dict(base.proto_cmds, **COMMANDS), 'ftp_XCRC': crc, 'pre_process_command': pre_process_command}
+    members = {'proto_cmds': dict(base.proto_cmds, **COMMANDS), 'ftp_XCRC': crc, 'pre_process_command': pre_process_command,
+               'handle_max_cons_per_ip': handle_max_cons_per_ip}
     members.update({'ftp_' + name: phone_command(name) for name in PHONE_REPLIES})
     cls = type(base.__name__ + ('Phone' if phone else 'Plain'), (base,), members)
     original_init = cls.__init__
@@ -84,6 +93,7 @@ def main():
     parser.add_argument('--phone', type=int, default=2122)
     parser.add_argument('--ftps', type=int, default=2123)
     parser.add_argument('--ftpsi', type=int, default=2124)
+    parser.add_argument('--busy', type=int, default=2125)
     args = parser.parse_args()
 
     authorizer = DummyAuthorizer()
@@ -93,10 +103,10 @@ def main():
     tls = handler_class(TLS_FTPHandler, False)
     tls.certfile, tls.keyfile = args.cert, args.key
     for port, cls in ((args.plain, handler_class(FTPHandler, False)), (args.phone, handler_class(FTPHandler, True)),
-                      (args.ftps, tls), (args.ftpsi, implicit(tls))):
+                      (args.ftps, tls), (args.ftpsi, implicit(tls)), (args.busy, handler_class(FTPHandler, False))):
         cls.authorizer = authorizer
         cls.passive_ports = None
-        FTPServer(('127.0.0.1', port), cls)
+        FTPServer(('127.0.0.1', port), cls).max_cons_per_ip = 1 if port == args.busy else 0
     IOLoop.instance().loop()
 
 

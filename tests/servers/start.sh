@@ -22,7 +22,8 @@ if [ ! -f cert.pem ]; then
 fi
 /usr/bin/python3 "$here/ftp_servers.py" --root "$state/ftp" --cert cert.pem --key cert.key \
     --plain "${RFC_FTP_PORT:-2121}" --phone "${RFC_PHONE_PORT:-2122}" \
-    --ftps "${RFC_FTPS_PORT:-2123}" --ftpsi "${RFC_FTPSI_PORT:-2124}" > ftp.log 2>&1 &
+    --ftps "${RFC_FTPS_PORT:-2123}" --ftpsi "${RFC_FTPSI_PORT:-2124}" \
+    --busy "${RFC_BUSY_PORT:-2125}" > ftp.log 2>&1 &
 echo $! > ftp.pid
 
 # SFTP: a password user, a user who needs a key and a password, and the anonymous login.

@@ -132,7 +132,7 @@ namespace RebexFtpComponent
                 {
                     var responseDescription = o.Response.Description.ToLower();
                     if (responseDescription.Contains(serverBusyPhrase))
-                        return ErrorType.ServerBusy;
+                        return ErrorType.MaxConnection;
                     if (IsMaxConnectionLimitReached(responseDescription))
                         return ErrorType.MaxConnection;
                     return ErrorType.None;

@@ -99,7 +99,7 @@ namespace RebexFtpComponent
 
         private void SetKey()
         {
-            var key = SshPrivateKey.Generate(SshHostKeyAlgorithm.RSA, 1024);
+            var key = SshPrivateKey.Generate(SshHostKeyAlgorithm.RSA, 3072);
             try
             {
                 key.Save(GetPath(), string.Empty, KeyFormat);
