@@ -6,7 +6,7 @@ using FtpTransferCore.FtpComponentContract;
 using FtpTransferCore.FtpComponentContract.Enums;
 using RebexFtpComponent;
 
-// Usage: Example ftp|ftps|sftp HOST PORT USER PASSWORD LOCAL_FILE
+// Usage: Example ftp|ftps|sftp HOST PORT USER PASSWORD LOCAL_FILE [SFTP_FINGERPRINT]
 //        Example remotepc PASSWORD FOLDER [FOLDER...]
 internal static class Program
 {
@@ -24,9 +24,9 @@ internal static class Program
             return 0;
         }
 
-        if (args.Length != 6)
+        if (args.Length != 6 && args.Length != 7)
         {
-            Console.WriteLine("Usage: Example ftp|ftps|sftp HOST PORT USER PASSWORD LOCAL_FILE | remotepc PASSWORD FOLDER...");
+            Console.WriteLine("Usage: Example ftp|ftps|sftp HOST PORT USER PASSWORD LOCAL_FILE [SFTP_FINGERPRINT] | remotepc PASSWORD FOLDER...");
             return 2;
         }
 
@@ -35,7 +35,7 @@ internal static class Program
             Host = args[1], Port = int.Parse(args[2]), UserName = args[3], Password = args[4]
         };
         var localFile = args[5];
-        using (IFtpComponent component = Create(args[0], settings))
+        using (IFtpComponent component = Create(args[0], settings, args.Length == 7 ? args[6] : null))
         {
             component.OpenConnection();
             Console.WriteLine($"Connected to {settings.Host}:{settings.Port}, root {component.RootDirectory}");
@@ -59,7 +59,9 @@ internal static class Program
         }
     }
 
-    private static IFtpComponent Create(string protocol, FtpConnectionSettings settings)
+    // A certificate is accepted only where it is valid (SSL_CERT_FILE may name the trusted ones), a server
+    // key only where its fingerprint is the one given.
+    private static IFtpComponent Create(string protocol, FtpConnectionSettings settings, string fingerprint)
     {
         switch (protocol)
         {
@@ -71,16 +73,18 @@ internal static class Program
                 {
                     Console.WriteLine($"Certificate of {e.Owner.CommonName} ({e.Owner.Organization}), issued by {e.Issuer.CommonName}, " +
                         $"valid {e.EffectiveDate:yyyy-MM-dd} to {e.ExpirationDate:yyyy-MM-dd}; valid: {e.IsCertificateValid}, " +
-                        $"owner valid: {e.IsOwnerValid}, issuer valid: {e.IsIssuerValid}, dates valid: {e.IsDateTimeValid}. Accepted.");
-                    e.IsAccepted = true;
+                        $"owner valid: {e.IsOwnerValid}, issuer valid: {e.IsIssuerValid}, dates valid: {e.IsDateTimeValid}. " +
+                        (e.IsCertificateValid ? "Accepted." : "Rejected."));
+                    e.IsAccepted = e.IsCertificateValid;
                 };
                 return ftps;
             case "sftp":
                 var sftp = new SftpComponent(settings);
                 sftp.ValidateFingerprint += (sender, e) =>
                 {
-                    Console.WriteLine($"Server key fingerprint {e.Fingerprint}. Accepted.");
-                    e.Accept = true;
+                    e.Accept = e.Fingerprint == fingerprint;
+                    Console.WriteLine($"Server key fingerprint {e.Fingerprint}. " +
+                        (e.Accept ? "Accepted." : "Rejected: not the fingerprint given as the last argument."));
                 };
                 return sftp;
             default:
