@@ -111,7 +111,7 @@ namespace RebexFtpComponent
 
         public ServerOsName ServerOsName { get; private set; }
 
-        public int TimeOut { get { return _ftp.Timeout; } set { _ftp.Timeout = (int)TimeSpan.FromMinutes(value).TotalMilliseconds; } }
+        public int TimeOut { get { return (int)TimeSpan.FromMilliseconds(_ftp.Timeout).TotalMinutes; } set { _ftp.Timeout = (int)TimeSpan.FromMinutes(value).TotalMilliseconds; } }
 
         public IFtpConnectionSettings FtpConnectionSettings { get; private set; }
 
@@ -972,9 +972,14 @@ namespace RebexFtpComponent
         private Collection<IFileSystemItem> GetNotCurrentDirectoryListing(string path, string currentDirectory)
         {
             ChangeWorkingDirectory(path);
-            var pathContent = GetCurrentDirectoryListing();
-            ChangeWorkingDirectory(currentDirectory);
-            return pathContent;
+            try
+            {
+                return GetCurrentDirectoryListing();
+            }
+            finally
+            {
+                ChangeWorkingDirectory(currentDirectory);
+            }
         }
 
         public bool IsFileExists(string path)
@@ -1027,10 +1032,14 @@ namespace RebexFtpComponent
             else
             {
                 ChangeWorkingDirectory(path);
-                var currentDirectoryContent = GetListFromServer();
-                ChangeWorkingDirectory(currentWorkingDirectory);
-
-                return currentDirectoryContent;
+                try
+                {
+                    return GetListFromServer();
+                }
+                finally
+                {
+                    ChangeWorkingDirectory(currentWorkingDirectory);
+                }
             }
         }
 
@@ -1049,7 +1058,7 @@ namespace RebexFtpComponent
 
         public bool IsFtpReady()
         {
-            return _ftp.State == FtpState.Sending;
+            return _ftp.State == FtpState.Ready;
         }
 
         public long GetFileSize(string path)
@@ -1073,7 +1082,7 @@ namespace RebexFtpComponent
         {
             var path = GetDirPathFromFilePath(fullPath);
             var fileList = GetDirectoryListing(path);
-            foreach (var foundFile in from file in fileList where fullPath.EndsWith(file.Name) select file)
+            foreach (var foundFile in from file in fileList where fullPath.EndsWith("/" + file.Name) select file)
             {
                 return (long)foundFile.Size;
             }
@@ -1107,7 +1116,7 @@ namespace RebexFtpComponent
         {
             var path = GetDirPathFromFilePath(fullPath);
             var fileList = GetDirectoryListing(path);
-            foreach (var foundFile in from file in fileList where fullPath.EndsWith(file.Name) select file)
+            foreach (var foundFile in from file in fileList where fullPath.EndsWith("/" + file.Name) select file)
             {
                 return foundFile.ModifiedTime.Value;
             }

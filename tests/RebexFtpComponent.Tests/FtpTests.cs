@@ -206,12 +206,12 @@ namespace RebexFtpComponent.Tests
             {
                 ftp.KeepAlive();
                 var during = new List<bool>();
-                ftp.TransferProgressChanged += (s, e) => during.Add(ftp.IsBusy && ftp.IsFtpReady());
+                ftp.TransferProgressChanged += (s, e) => during.Add(ftp.IsBusy && !ftp.IsFtpReady());
                 ftp.UploadFile(Local.NewFile(200000), folder + "/f.bin");
 
                 Assert.True(during.Count > 0 && during.All(b => b));
                 Assert.False(ftp.IsBusy);
-                Assert.False(ftp.IsFtpReady());
+                Assert.True(ftp.IsFtpReady());
                 Assert.True(ftp.IsConnectionOpen());
             }
         }

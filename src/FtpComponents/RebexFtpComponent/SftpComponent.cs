@@ -55,7 +55,7 @@ namespace RebexFtpComponent
         public string RootDirectory { get; private set; }
         public int TimeOut
         {
-            get { return _sftp.Timeout; }
+            get { return (int)TimeSpan.FromMilliseconds(_sftp.Timeout).TotalMinutes; }
             set { _sftp.Timeout = (int)TimeSpan.FromMinutes(value).TotalMilliseconds; }
         }
 

@@ -20,7 +20,7 @@ namespace RebexFtpComponent
     {
         #region private fields & constructor and constant strings
 
-        public ExceptionConverter()
+        static ExceptionConverter()
         {
             AppendErrorMessagesForServerBusy();
         }
@@ -188,7 +188,7 @@ namespace RebexFtpComponent
         }
 
         // Download exceptions
-        private static bool IsDownloadFailed(FtpException o) => o.Response != null && (o.Response.Code == 550 || o.Message.ToLower().Contains("local file was not created"));
+        private static bool IsDownloadFailed(FtpException o) => (o.Response != null && o.Response.Code == 550) || o.Message.ToLower().Contains("local file was not created");
         private static bool IsInternetConnectionUnavailable()
         {
             try

@@ -41,7 +41,7 @@ namespace RebexFtpComponent
                 catch (InvalidOperationException ex)
                 {
                     var innerException = ex.InnerException as System.Net.Sockets.SocketException;
-                    if (IsPortUnavailable(innerException))
+                    if (IsPortUnavailable(innerException) && port != Constants.RemotePcServerPorts.Last())
                     {
                         continue;
                     }
