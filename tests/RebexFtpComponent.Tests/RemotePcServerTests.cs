@@ -53,11 +53,12 @@ namespace RebexFtpComponent.Tests
 
             var key = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "RebexFtpComponent Tests 7.0", "RemotePcServer.key");
-            Assert.StartsWith("-----BEGIN PRIVATE KEY-----", File.ReadAllText(key));
+            var pem = File.ReadAllText(key);
+            Assert.StartsWith("-----BEGIN PRIVATE KEY-----", pem);
             Assert.NotNull(new SshPrivateKey(key, string.Empty));
             using (var rsa = RSA.Create())
             {
-                rsa.ImportFromPem(File.ReadAllText(key));
+                rsa.ImportFromPem(pem);
                 Assert.Equal(3072, rsa.KeySize);
             }
 
