@@ -116,21 +116,21 @@ namespace RebexFtpComponent
         #region IsMethods
 
         // Upload exceptions
-        private bool IsUploadFailedDueToInsufficientStorage(FtpException o) => o.Response != null && o.Response.Code == 550 && (o.Message.ToLower().Contains("storage exceeded") || o.Message.ToLower().Contains("insufficient storage"));
-        private static bool IsDownloadBeforeListingCompletedIssue(string o) => o.Contains("multi file");
-        private static bool IsHostCouldNotBeResolved(NetworkSessionException o) => o.Status == NetworkSessionExceptionStatus.NameResolutionFailure;
-        private static bool IsAuthenticationIssue(FtpException o) => GetFtpErrorType(o) == ErrorType.AuthenticationIssues;
-        private static ErrorType GetFtpErrorType(FtpException o)
+        private bool IsUploadFailedDueToInsufficientStorage(FtpException exception) => exception.Response != null && exception.Response.Code == 550 && (exception.Message.ToLower().Contains("storage exceeded") || exception.Message.ToLower().Contains("insufficient storage"));
+        private static bool IsDownloadBeforeListingCompletedIssue(string message) => message.Contains("multi file");
+        private static bool IsHostCouldNotBeResolved(NetworkSessionException exception) => exception.Status == NetworkSessionExceptionStatus.NameResolutionFailure;
+        private static bool IsAuthenticationIssue(FtpException exception) => GetFtpErrorType(exception) == ErrorType.AuthenticationIssues;
+        private static ErrorType GetFtpErrorType(FtpException exception)
         {
-            if (o.Response == null)
+            if (exception.Response == null)
                 return ErrorType.Uncategorised;
 
             var serverBusyPhrase = "Maximum connection limit".ToLower();
-            switch (o.Response.Code)
+            switch (exception.Response.Code)
             {
                 case 421:
                 {
-                    var responseDescription = o.Response.Description.ToLower();
+                    var responseDescription = exception.Response.Description.ToLower();
                     if (responseDescription.Contains(serverBusyPhrase))
                         return ErrorType.MaxConnection;
                     if (IsMaxConnectionLimitReached(responseDescription))
@@ -144,51 +144,51 @@ namespace RebexFtpComponent
         }
         private static bool IsMaxConnectionLimitReached(string responseDescription)
             => ErrorsForServerBusySituation.Any(responseDescription.Contains);
-        private static bool IsServerBusy(FtpException o) => GetFtpErrorType(o) == ErrorType.MaxConnection;
-        private static bool IsConnectionTimeout(FtpException o) => GetFtpErrorType(o) == ErrorType.ServerBusy || o.Status == FtpExceptionStatus.TunnelTimeout;
-        private static bool IsOtherOperationPending(FtpException o) => o.Status == FtpExceptionStatus.Other;
-        private static bool IsAbortConfirmed(FtpException o)
+        private static bool IsServerBusy(FtpException exception) => GetFtpErrorType(exception) == ErrorType.MaxConnection;
+        private static bool IsConnectionTimeout(FtpException exception) => GetFtpErrorType(exception) == ErrorType.ServerBusy || exception.Status == FtpExceptionStatus.TunnelTimeout;
+        private static bool IsOtherOperationPending(FtpException exception) => exception.Status == FtpExceptionStatus.Other;
+        private static bool IsAbortConfirmed(FtpException exception)
         {
             var exceptionMessage = "operation has been aborted".ToLower();
-            if (o.Message.ToLower().Contains(exceptionMessage))
+            if (exception.Message.ToLower().Contains(exceptionMessage))
                 return true;
 
-            var response = o.Response;
+            var response = exception.Response;
             if (response == null)
                 return false;
 
             var description = response.Description;
             return response.Code == 426 && description.Contains("TransferAborted");
         }
-        private static bool IsAbortTimeout(FtpException o)
+        private static bool IsAbortTimeout(FtpException exception)
         {
-            var timeOutMessage = o.Message.ToLower();
-            return o.Status == FtpExceptionStatus.Timeout && timeOutMessage.Contains("transfer aborted".ToLower());
+            var timeOutMessage = exception.Message.ToLower();
+            return exception.Status == FtpExceptionStatus.Timeout && timeOutMessage.Contains("transfer aborted".ToLower());
         }
-        private static bool IsDownloadAfterListingIssue(NetworkSessionException o) => o.Status == NetworkSessionExceptionStatus.ServerProtocolViolation;
-        private bool IsFileCommandDenied(FtpException o) => o.Response != null && o.Response.Code == 451 && o.Response.Description.Contains("filter");
-        private bool IsCommandNotSupported(FtpException o) => o.Response != null && o.Response.Code == 504;
-        private bool IsFolderPermissionsDenied(FtpException o) => o.Message.Contains("can't create directory");
-        private static string GetErrorMessage(FtpException o) => o.Response == null ? o.Message : o.Response.Description;
-        private bool IsHostFailedToRespond(FtpException o)
+        private static bool IsDownloadAfterListingIssue(NetworkSessionException exception) => exception.Status == NetworkSessionExceptionStatus.ServerProtocolViolation;
+        private bool IsFileCommandDenied(FtpException exception) => exception.Response != null && exception.Response.Code == 451 && exception.Response.Description.Contains("filter");
+        private bool IsCommandNotSupported(FtpException exception) => exception.Response != null && exception.Response.Code == 504;
+        private bool IsFolderPermissionsDenied(FtpException exception) => exception.Message.Contains("can't create directory");
+        private static string GetErrorMessage(FtpException exception) => exception.Response == null ? exception.Message : exception.Response.Description;
+        private bool IsHostFailedToRespond(FtpException exception)
         {
-            var exceptionMessage = o.Message.ToLower();
+            var exceptionMessage = exception.Message.ToLower();
             return exceptionMessage.Equals("The remote host failed to respond.".ToLower()) &&
-                   o.Status == FtpExceptionStatus.ConnectFailure;
+                   exception.Status == FtpExceptionStatus.ConnectFailure;
         }
-        private static bool IsFileInUse(Exception o) => o.Message.ToLower().Contains("You can't download file because it is being used by another process.".ToLower());
-        private static bool IsConnectionClosedByServer(string o)
+        private static bool IsFileInUse(Exception exception) => exception.Message.ToLower().Contains("You can't download file because it is being used by another process.".ToLower());
+        private static bool IsConnectionClosedByServer(string message)
         {
-            o = o.ToLower();
+            message = message.ToLower();
             return
-                o.Contains("Connection closed by server".ToLower())
-                || o.Contains("Server closed connection before RequestBody was received.".ToLower())
-                || o.Contains("Session was closed by remote server.".ToLower())
-                || o.Contains("Session was closed by remote host.".ToLower());
+                message.Contains("Connection closed by server".ToLower())
+                || message.Contains("Server closed connection before RequestBody was received.".ToLower())
+                || message.Contains("Session was closed by remote server.".ToLower())
+                || message.Contains("Session was closed by remote host.".ToLower());
         }
 
         // Download exceptions
-        private static bool IsDownloadFailed(FtpException o) => (o.Response != null && o.Response.Code == 550) || o.Message.ToLower().Contains("local file was not created");
+        private static bool IsDownloadFailed(FtpException exception) => (exception.Response != null && exception.Response.Code == 550) || exception.Message.ToLower().Contains("local file was not created");
         private static bool IsInternetConnectionUnavailable()
         {
             try
@@ -203,20 +203,20 @@ namespace RebexFtpComponent
                 return true;
             }
         }
-        private static bool IsOpenDataConnectionFailed(FtpException o)
+        private static bool IsOpenDataConnectionFailed(FtpException exception)
         {
-            if (o.Response == null)
+            if (exception.Response == null)
                 return false;
 
-            var description = o.Response.Description;
-            if (o.Response.Code == 425)
+            var description = exception.Response.Description;
+            if (exception.Response.Code == 425)
             {
                 return description.Contains("Data connection failed")
                 || description.Contains("Can't accept data connection within specified timeout 30 seconds")
                 || description.Contains("Can't open")
                 || description.Contains("Can't create data socket (0.0.0.0:0): An attempt was made to access a socket in a way forbidden by its access permissions");
             }
-            return o.Response.Code == 421 && description.Contains("Timeout waiting for PresentHost receive");
+            return exception.Response.Code == 421 && description.Contains("Timeout waiting for PresentHost receive");
         }
 
         #endregion
@@ -275,26 +275,26 @@ namespace RebexFtpComponent
 
             return GetExceptionButWithoutStatusCode(sftpException);
         }
-        private static bool IsAuthenticationIssue(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().WrongCredentialsExceptionError);
-        private static bool IsAbortConfirmed(string o)
+        private static bool IsAuthenticationIssue(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().WrongCredentialsExceptionError);
+        private static bool IsAbortConfirmed(string message)
         {
             var exceptionMessage = "operation has been aborted".ToLower();
-            return o.ToLower().Contains(exceptionMessage);
+            return message.ToLower().Contains(exceptionMessage);
         }
-        private static bool IsServerFingerPrintRejected(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().RebexServerFingerprintRejectedExceptionError);
-        private static bool IsAuthMethodNotSupported(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().AuthMethodNotSupportedExceptionError);
-        private static bool IsPasswordAndPrivateKeyRequired(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().PasswordAndPrivateKeyRequiredExceptionError);
-        private static bool IsPrivateKeyIncorrect(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().IncorrectPrivateKeyDetailsExceptionError);
-        private static bool IsServerSessionExpired(SftpException o) => o.Message.Contains(ResourceHandler.GetInstance().ServerSessionExpiredExceptionError);
-        private static bool IsSftpProtocolNotSupported(SftpException o) => o.Message.Equals(ResourceHandler.GetInstance().SftpProtocolNoTSupportedExceptionError);
-        private static bool IsFileOrFolderDoesNotExist(SftpException o) => o.Code == SftpErrorCode.NoSuchFile || o.Code == SftpErrorCode.PermissionDenied || o.Message.Contains(ResourceHandler.GetInstance().FileOrFolderUnavailableExceptionError);
-        private static bool IsConnectionTimedOut(SftpExceptionStatus o) => o == SftpExceptionStatus.ConnectionTimeout;
-        private static FtpTransferCore.FtpComponentContract.Exceptions.SftpException GetExceptionButWithoutStatusCode(SftpException o) => new FtpTransferCore.FtpComponentContract.Exceptions.SftpException(o.Message);
-        private static bool IsHostFailedToRespond(SftpException o)
+        private static bool IsServerFingerPrintRejected(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().RebexServerFingerprintRejectedExceptionError);
+        private static bool IsAuthMethodNotSupported(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().AuthMethodNotSupportedExceptionError);
+        private static bool IsPasswordAndPrivateKeyRequired(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().PasswordAndPrivateKeyRequiredExceptionError);
+        private static bool IsPrivateKeyIncorrect(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().IncorrectPrivateKeyDetailsExceptionError);
+        private static bool IsServerSessionExpired(SftpException exception) => exception.Message.Contains(ResourceHandler.GetInstance().ServerSessionExpiredExceptionError);
+        private static bool IsSftpProtocolNotSupported(SftpException exception) => exception.Message.Equals(ResourceHandler.GetInstance().SftpProtocolNoTSupportedExceptionError);
+        private static bool IsFileOrFolderDoesNotExist(SftpException exception) => exception.Code == SftpErrorCode.NoSuchFile || exception.Code == SftpErrorCode.PermissionDenied || exception.Message.Contains(ResourceHandler.GetInstance().FileOrFolderUnavailableExceptionError);
+        private static bool IsConnectionTimedOut(SftpExceptionStatus status) => status == SftpExceptionStatus.ConnectionTimeout;
+        private static FtpTransferCore.FtpComponentContract.Exceptions.SftpException GetExceptionButWithoutStatusCode(SftpException exception) => new FtpTransferCore.FtpComponentContract.Exceptions.SftpException(exception.Message);
+        private static bool IsHostFailedToRespond(SftpException exception)
         {
-            var exceptionMessage = o.Message.ToLower();
+            var exceptionMessage = exception.Message.ToLower();
             return exceptionMessage.Equals("The remote host failed to respond.".ToLower()) &&
-                   o.Status == SftpExceptionStatus.ConnectFailure;
+                   exception.Status == SftpExceptionStatus.ConnectFailure;
         }
 
         #endregion
@@ -315,12 +315,12 @@ namespace RebexFtpComponent
             return new FtpTransferCore.FtpComponentContract.Exceptions.TlsException(tlsException.Message);
         }
 
-        private static bool IsTlsRejectedError(TlsException o)
+        private static bool IsTlsRejectedError(TlsException exception)
         {
-            var exceptionMessage = o.Message.ToLower();
+            var exceptionMessage = exception.Message.ToLower();
             return exceptionMessage.Contains(ResourceHandler.GetInstance().SSLCertRejectedExceptionError.ToLower());
         }
-        private static bool IsForcefullyClosedByRemoteHost(string o) => o.Contains("An existing connection was forcibly closed by the remote host.".ToLower());
+        private static bool IsForcefullyClosedByRemoteHost(string message) => message.Contains("An existing connection was forcibly closed by the remote host.".ToLower());
 
         #endregion
 
@@ -336,50 +336,50 @@ namespace RebexFtpComponent
 
         #region Network connection lost checkers
 
-        private static bool IsNetworkUnavailable(Exception o) => !NetworkInterface.GetIsNetworkAvailable() || IsSocketError(o as SocketException);
-        private static bool IsSocketError(SocketException o) => o != null && o.SocketErrorCode == SocketError.ConnectionReset;
+        private static bool IsNetworkUnavailable(Exception exception) => !NetworkInterface.GetIsNetworkAvailable() || IsSocketError(exception as SocketException);
+        private static bool IsSocketError(SocketException exception) => exception != null && exception.SocketErrorCode == SocketError.ConnectionReset;
 
         #endregion
 
         #region Proxy converter
 
         public Exception Convert(FtpException ex, IProxySettings proxySetting) => GetConnectionFailedExceptionByProxySettings(ex, proxySetting) ?? Convert(ex);
-        private static Exception GetConnectionFailedExceptionByProxySettings(Exception o, IProxySettings proxySetting)
+        private static Exception GetConnectionFailedExceptionByProxySettings(Exception exception, IProxySettings proxySetting)
         {
-            if (IsNetworkUnavailable(o))
+            if (IsNetworkUnavailable(exception))
                 return new NetworkNotAvailableException();
 
             if (proxySetting.ConnectionType != ProxyConnectionType.Manual)
                 return null;
 
-            if (IsProxyIpIssue(o, proxySetting))
+            if (IsProxyIpIssue(exception, proxySetting))
                 return new WrongProxyIpException();
 
-            if (IsProxyCredentialsIssue(o))
+            if (IsProxyCredentialsIssue(exception))
                 return new WrongProxyCredentialsException();
 
-            var ftpException = o as FtpException;
+            var ftpException = exception as FtpException;
             if (ftpException != null && IsConnectionTimeout(ftpException))
                 return new ProxyConnectionTimeoutException();
 
-            if (IsConnectionClosedByServer(o.Message))
-                return new ConnectionClosedByProxyServerException(o.Message);
+            if (IsConnectionClosedByServer(exception.Message))
+                return new ConnectionClosedByProxyServerException(exception.Message);
 
             return new WrongProxySettingsException();
         }
-        private static bool IsProxyIpIssue(Exception o, IProxySettings proxySetting)
+        private static bool IsProxyIpIssue(Exception exception, IProxySettings proxySetting)
         {
             var proxyHostAddress = proxySetting.HostAddress;
             var isHostNameValid = ProxySocket.IsValidHost(proxyHostAddress);
             if (!isHostNameValid)
                 return true;
-            var shouldHostAddressSettingIssueExceptionBeThrown = !string.IsNullOrEmpty(proxyHostAddress) && o.Message.Contains(proxyHostAddress);
-            return IsConnectionIssueExcludingHostAddress(o.Message) || shouldHostAddressSettingIssueExceptionBeThrown;
+            var shouldHostAddressSettingIssueExceptionBeThrown = !string.IsNullOrEmpty(proxyHostAddress) && exception.Message.Contains(proxyHostAddress);
+            return IsConnectionIssueExcludingHostAddress(exception.Message) || shouldHostAddressSettingIssueExceptionBeThrown;
         }
 
-        private static bool IsProxyCredentialsIssue(Exception o)
-            => o.Message.Contains("responded with status 407 (Proxy Authentication Required)") || o.Message.Contains("HTTP/1.0 407 Proxy Authorization Required (AccessForUnauthorized)");
-        private static bool IsConnectionIssueExcludingHostAddress(string o) => o.ToLower().Contains("host not found") || o.ToLower().Contains("failed to resolve hostname");
+        private static bool IsProxyCredentialsIssue(Exception exception)
+            => exception.Message.Contains("responded with status 407 (Proxy Authentication Required)") || exception.Message.Contains("HTTP/1.0 407 Proxy Authorization Required (AccessForUnauthorized)");
+        private static bool IsConnectionIssueExcludingHostAddress(string message) => message.ToLower().Contains("host not found") || message.ToLower().Contains("failed to resolve hostname");
 
         public Exception Convert(SocketException ex, IProxySettings proxySetting) => GetConnectionFailedExceptionByProxySettings(ex, proxySetting) ?? Convert(ex);
 
@@ -387,11 +387,11 @@ namespace RebexFtpComponent
 
         public Exception Convert(ArgumentException ex, IProxySettings proxySetting) => GetConnectionFailedExceptionByProxySettings(ex, proxySetting) ?? GetConnectionFailedExceptionByDefaultSettings(ex);
 
-        private static Exception GetConnectionFailedExceptionByDefaultSettings(ArgumentException o)
+        private static Exception GetConnectionFailedExceptionByDefaultSettings(ArgumentException exception)
         {
-            if (o.Message.Contains("TCP/IP 传输可能有问题。"))
+            if (exception.Message.Contains("TCP/IP 传输可能有问题。"))
                 return new HostNameResolutionFailedException();
-            return o;
+            return exception;
         }
 
         public Exception Convert(ProxySocketException ex)
@@ -414,10 +414,10 @@ namespace RebexFtpComponent
             return new WrongProxySettingsException();
         }
 
-        private static bool IsProxyConnectionTimedOut(ProxySocketException o)
+        private static bool IsProxyConnectionTimedOut(ProxySocketException exception)
         {
-            var exceptionMessage = o.Message.ToLower();
-            return exceptionMessage.Contains(ResourceHandler.GetInstance().ProxyConnectionTimedOutException) || exceptionMessage.Contains(ResourceHandler.GetInstance().ProxyConnectionFailedException) || o.Status == ProxySocketExceptionStatus.ProtocolFailure;
+            var exceptionMessage = exception.Message.ToLower();
+            return exceptionMessage.Contains(ResourceHandler.GetInstance().ProxyConnectionTimedOutException) || exceptionMessage.Contains(ResourceHandler.GetInstance().ProxyConnectionFailedException) || exception.Status == ProxySocketExceptionStatus.ProtocolFailure;
         }
 
         public Exception Convert(WrongProxyCredentialsException exception, IProxySettings proxySetting) => proxySetting.ConnectionType == ProxyConnectionType.Manual ? new WrongProxySettingsException() : exception;

@@ -58,39 +58,39 @@ namespace RebexFtpComponent
             _ftp.ResponseRead += OnFtpResponseRead;
         }
 
-        private void OnFtpTransferProgressChanged(object o, FtpTransferProgressChangedEventArgs an)
+        private void OnFtpTransferProgressChanged(object sender, FtpTransferProgressChangedEventArgs e)
         {
-            OnTransferProgressChanged(an);
+            OnTransferProgressChanged(e);
         }
 
-        private void OnTransferProgressChanged(FtpTransferProgressChangedEventArgs o)
+        private void OnTransferProgressChanged(FtpTransferProgressChangedEventArgs e)
         {
             var handler = TransferProgressChanged;
 
-            var eventArgs = new FtpComponentContract.EventArgs.TransferProgressChangedEventArgs(o.BytesTransferred);
+            var eventArgs = new FtpComponentContract.EventArgs.TransferProgressChangedEventArgs(e.BytesTransferred);
             if (handler != null) { handler(this, eventArgs); }
         }
 
-        private void OnFtpCommandSent(object o, FtpCommandSentEventArgs an)
+        private void OnFtpCommandSent(object sender, FtpCommandSentEventArgs e)
         {
-            OnCommandSent(an.Command);
+            OnCommandSent(e.Command);
         }
 
-        private void OnCommandSent(string o)
+        private void OnCommandSent(string command)
         {
             var handler = CommandSent;//!!!!!!!!!!Important: assign handler before using it!! Delegates can be replaced after NULL check and before method invocation!
-            if (handler != null) { handler(this, new FtpComponentContract.EventArgs.CommandSentEventArgs(o)); }
+            if (handler != null) { handler(this, new FtpComponentContract.EventArgs.CommandSentEventArgs(command)); }
         }
 
-        private void OnFtpResponseRead(object o, FtpResponseReadEventArgs an)
+        private void OnFtpResponseRead(object sender, FtpResponseReadEventArgs e)
         {
-            OnResponseReceived(an.Response);
+            OnResponseReceived(e.Response);
         }
 
-        private void OnResponseReceived(string o)
+        private void OnResponseReceived(string response)
         {
             var handler = ResponseReceived;
-            if (handler != null) { handler(this, new FtpComponentContract.EventArgs.ResponseReadEventArgs(o)); }
+            if (handler != null) { handler(this, new FtpComponentContract.EventArgs.ResponseReadEventArgs(response)); }
         }
 
         #endregion
