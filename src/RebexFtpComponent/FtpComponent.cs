@@ -203,7 +203,7 @@ namespace RebexFtpComponent
                     _ftp.SendCommand(proxyLoginSequence[i]);
                     var ftpResponse = _ftp.ReadResponse();
 
-                    IsLoginFailedBecauseOfMismatchedCredentials(proxySettings.ProxyLoginSequenceTemplate[i], ftpResponse);
+                    ThrowIfLoginFailedBecauseOfMismatchedCredentials(proxySettings.ProxyLoginSequenceTemplate[i], ftpResponse);
                 }
             }
             catch (FtpException ex)
@@ -212,7 +212,7 @@ namespace RebexFtpComponent
             }
         }
 
-        private static void IsLoginFailedBecauseOfMismatchedCredentials(string proxyLoginSequenceTemplate, FtpResponse ftpResponse)
+        private static void ThrowIfLoginFailedBecauseOfMismatchedCredentials(string proxyLoginSequenceTemplate, FtpResponse ftpResponse)
         {
             if (ftpResponse.Code == 530)
             {
@@ -1330,7 +1330,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                if (FtpProxyConnectionType(settings))
+                if (IsFtpProxyConnectionType(settings))
                 {
                     CheckProxySettingsOnFtpConnection(settings);
                     return;
@@ -1344,7 +1344,7 @@ namespace RebexFtpComponent
             }
         }
 
-        private static bool FtpProxyConnectionType(IFtpConnectionSettings settings)
+        private static bool IsFtpProxyConnectionType(IFtpConnectionSettings settings)
         {
             return settings.ProxySetting.ConnectionType == ProxyConnectionType.Ftp;
         }
@@ -1447,10 +1447,10 @@ namespace RebexFtpComponent
 
         public bool IsToUsePassiveMode()
         {
-            var isSelectedPassiveModeInSettings = FtpConnectionSettings.Mode == FtpMode.Active;
+            var isSelectedActiveModeInSettings = FtpConnectionSettings.Mode == FtpMode.Active;
             var isProxyConnectionType = !FtpConnectionSettings.ProxySetting.ConnectionType.Equals(ProxyConnectionType.WithoutProxy);
 
-            if (isSelectedPassiveModeInSettings)
+            if (isSelectedActiveModeInSettings)
             {
                 return isProxyConnectionType;
             }

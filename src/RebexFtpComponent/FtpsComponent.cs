@@ -40,17 +40,17 @@ namespace RebexFtpComponent
 
 		private static ValidatingCertificateEventArgs GetEventArgs(Rebex.Net.SslCertificateValidationEventArgs e)
 		{
-			var certificateOwnership = new CertificateValidator(e.ServerName, e.CertificateChain);
+			var certificateValidator = new CertificateValidator(e.ServerName, e.CertificateChain);
 			var validatingEventArgs = new ValidatingCertificateEventArgs
 			{
-				IsCertificateValid = certificateOwnership.IsValid(),
-				EffectiveDate = certificateOwnership.GetEffectiveDate(),
-				ExpirationDate = certificateOwnership.GetExpirationDate(),
-				Issuer = certificateOwnership.GetIssuerInfo(),
-				Owner = certificateOwnership.GetOwnerInfo(),
-				IsOwnerValid = certificateOwnership.IsOwnerValid(),
-				IsIssuerValid = certificateOwnership.IsIssuerValid(),
-				IsDateTimeValid = certificateOwnership.IsDateTimeValid(),
+				IsCertificateValid = certificateValidator.IsValid(),
+				EffectiveDate = certificateValidator.GetEffectiveDate(),
+				ExpirationDate = certificateValidator.GetExpirationDate(),
+				Issuer = certificateValidator.GetIssuerInfo(),
+				Owner = certificateValidator.GetOwnerInfo(),
+				IsOwnerValid = certificateValidator.IsOwnerValid(),
+				IsIssuerValid = certificateValidator.IsIssuerValid(),
+				IsDateTimeValid = certificateValidator.IsDateTimeValid(),
 			};
 
 			return validatingEventArgs;

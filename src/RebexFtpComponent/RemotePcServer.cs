@@ -157,7 +157,7 @@ namespace RebexFtpComponent
         {
             var uniqueFolderName = folderName;
             var index = 2;
-            while (IsUnique(uniqueFolderNames, uniqueFolderName))
+            while (IsFolderNameTaken(uniqueFolderNames, uniqueFolderName))
             {
                 uniqueFolderName = $"{folderName} ({index++})";
             }
@@ -166,7 +166,7 @@ namespace RebexFtpComponent
             return uniqueFolderName;
         }
 
-        private static bool IsUnique(IEnumerable<string> uniqueFolderNames, string uniqueFolderName)
+        private static bool IsFolderNameTaken(IEnumerable<string> uniqueFolderNames, string uniqueFolderName)
         {
             return uniqueFolderNames.Any(
                 folderName => folderName.Equals(uniqueFolderName, StringComparison.OrdinalIgnoreCase));

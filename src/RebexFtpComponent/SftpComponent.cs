@@ -920,7 +920,7 @@ namespace RebexFtpComponent
             Rename(fromPath, toPath);
         }
 
-        public void CopyToAnotherServer(IFtpComponent destFtpConnSettings, string srcFileFullPath,
+        public void CopyToAnotherServer(IFtpComponent destFtpComponent, string srcFileFullPath,
             string destFileFullPath)
         {
             throw new NotSupportedException("CopyToAnotherServer is not yet supported");

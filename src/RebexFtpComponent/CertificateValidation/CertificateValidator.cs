@@ -34,7 +34,7 @@ namespace CertificateValidation
 			(ValidationStatus)0x4000000000L
 		};
 
-		private static readonly IEnumerable<ValidationStatus> IsIssuedDateTimeValidStatus = new[]
+		private static readonly IEnumerable<ValidationStatus> DateTimeStatus = new[]
 		{
 			(ValidationStatus)0x1L,
 			(ValidationStatus)0x2L,
@@ -133,9 +133,9 @@ namespace CertificateValidation
 
 		private static string GetValue(string identityData, string prefix)
 		{
-			var prefixResidences = identityData.IndexOf($"{prefix}=", StringComparison.Ordinal);
-			var valueResidences = prefixResidences + prefix.Length + 1;
-			var value = identityData.Substring(valueResidences);
+			var prefixIndex = identityData.IndexOf($"{prefix}=", StringComparison.Ordinal);
+			var valueIndex = prefixIndex + prefix.Length + 1;
+			var value = identityData.Substring(valueIndex);
 
 			return value;
 		}
@@ -187,7 +187,7 @@ namespace CertificateValidation
 		/// </returns>
 		public bool IsDateTimeValid()
 		{
-			return !IsStatusesExistInValidationResult(IsIssuedDateTimeValidStatus);
+			return !IsStatusesExistInValidationResult(DateTimeStatus);
 		}
 	}
 }
