@@ -1084,7 +1084,7 @@ namespace RebexFtpComponent
             var fileList = GetDirectoryListing(path);
             foreach (var foundFile in from file in fileList where fullPath.EndsWith("/" + file.Name) select file)
             {
-                return (long)foundFile.Size;
+                return foundFile.Size;
             }
             throw new FileNotFoundException();
         }

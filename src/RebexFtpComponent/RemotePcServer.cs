@@ -13,8 +13,7 @@ namespace RebexFtpComponent
 {
     public class RemotePcServer : IRemotePcServer
     {
-        private const int AddressAlreadyInUseErrorCode = 10048;
-        private const SshPrivateKeyFormat KeyFormat = (SshPrivateKeyFormat)2;
+        private const SshPrivateKeyFormat KeyFormat = SshPrivateKeyFormat.Pkcs8;
 
         private readonly int _majorProductVersion;
         private readonly string _productName;
@@ -53,9 +52,9 @@ namespace RebexFtpComponent
             }
         }
 
-        private static bool IsPortUnavailable(System.Runtime.InteropServices.ExternalException socket)
+        private static bool IsPortUnavailable(System.Net.Sockets.SocketException exception)
         {
-            return (int?)(socket as System.Net.Sockets.SocketException)?.SocketErrorCode == AddressAlreadyInUseErrorCode;
+            return exception?.SocketErrorCode == System.Net.Sockets.SocketError.AddressAlreadyInUse;
         }
 
         public void StartServer()

@@ -827,7 +827,7 @@ namespace RebexFtpComponent
 
         private static long SumFileSizesInFolder(IEnumerable<IFileSystemItem> remoteItemsCollection)
         {
-            return remoteItemsCollection.Where(item => !item.IsDirectory).Sum(item => (long) item.Size);
+            return remoteItemsCollection.Where(item => !item.IsDirectory).Sum(item => item.Size);
         }
 
         public void SetFtpMode(FtpMode ftpMode)

@@ -14,9 +14,9 @@ namespace CertificateValidation
 
 		private static readonly IEnumerable<ValidationStatus> IssuerStatus = new[]
 		{
-			(ValidationStatus)0x80L,
-			(ValidationStatus)0x100L,
-			(ValidationStatus)0x200L,
+			ValidationStatus.RootNotTrusted,
+			ValidationStatus.IncompleteChain,
+			ValidationStatus.SignatureNotValid,
 			(ValidationStatus)0x400L,
 			(ValidationStatus)0x800L,
 			(ValidationStatus)0x1000L,
@@ -31,21 +31,21 @@ namespace CertificateValidation
 			(ValidationStatus)0x400000000L,
 			(ValidationStatus)0x800000000L,
 			(ValidationStatus)0x1000000000L,
-			(ValidationStatus)0x4000000000L
+			ValidationStatus.UnknownError
 		};
 
 		private static readonly IEnumerable<ValidationStatus> DateTimeStatus = new[]
 		{
-			(ValidationStatus)0x1L,
-			(ValidationStatus)0x2L,
+			ValidationStatus.TimeNotValid,
+			ValidationStatus.TimeNotNested,
 			(ValidationStatus)0x20000L
 		};
 
 		private static readonly IEnumerable<ValidationStatus> OwnerStatus = new[]
 		{
 			(ValidationStatus)0x4L,
-			(ValidationStatus)0x10L,
-			(ValidationStatus)0x20L,
+			ValidationStatus.NotValidForUsage,
+			ValidationStatus.CnNotMatch,
 			(ValidationStatus)0x40L,
 			(ValidationStatus)0x2000000000L,
 			(ValidationStatus)0x8000000000L,
