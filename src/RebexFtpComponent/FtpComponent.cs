@@ -450,8 +450,7 @@ namespace RebexFtpComponent
 
         private long GetLocalPathSize(string localPath)
         {
-            var fileInfo = new FileInfo(localPath);
-            return fileInfo.Length;
+            return new FileInfo(localPath).Length;
         }
 
         public void UploadFile(string localPath, string remotePath)
@@ -877,8 +876,7 @@ namespace RebexFtpComponent
             var localDirectoryList = new Collection<IFileSystemItem>();
             foreach (FtpItem rebexItem in currentDirectoryList)
             {
-                var convertContent = CreateFileSystemItem(rebexItem, currentDirectory);
-                localDirectoryList.Add(convertContent);
+                localDirectoryList.Add(CreateFileSystemItem(rebexItem, currentDirectory));
             }
             return localDirectoryList;
         }
@@ -931,11 +929,9 @@ namespace RebexFtpComponent
         {
             var fullPath = Path.Combine(parentDirectory, rebexItem.Name);
             var fullServerPath = fullPath.Replace('\\', '/');
-            var cerateConvertedFile = new FileSystemItem(rebexItem.Name, fullServerPath, IsDirectory(rebexItem), rebexItem.Length, rebexItem.Modified, rebexItem.CreationTime, rebexItem.LastAccessTime,
+            return new FileSystemItem(rebexItem.Name, fullServerPath, IsDirectory(rebexItem), rebexItem.Length, rebexItem.Modified, rebexItem.CreationTime, rebexItem.LastAccessTime,
                 ConvertToUnixFilePermissions(rebexItem.Permissions))
             { IsFtpItem = true, IsSymlink = rebexItem.IsLink, SymlinkPath = rebexItem.SymlinkPath };
-
-            return cerateConvertedFile;
         }
 
         private bool IsDirectory(FtpItem rebexItem)

@@ -41,7 +41,7 @@ namespace RebexFtpComponent
 		private static ValidatingCertificateEventArgs GetEventArgs(Rebex.Net.SslCertificateValidationEventArgs e)
 		{
 			var certificateValidator = new CertificateValidator(e.ServerName, e.CertificateChain);
-			var validatingEventArgs = new ValidatingCertificateEventArgs
+			return new ValidatingCertificateEventArgs
 			{
 				IsCertificateValid = certificateValidator.IsValid(),
 				EffectiveDate = certificateValidator.GetEffectiveDate(),
@@ -52,8 +52,6 @@ namespace RebexFtpComponent
 				IsIssuerValid = certificateValidator.IsIssuerValid(),
 				IsDateTimeValid = certificateValidator.IsDateTimeValid(),
 			};
-
-			return validatingEventArgs;
 		}
 
 		private void OnValidatingCertificate(ValidatingCertificateEventArgs eventArgs)

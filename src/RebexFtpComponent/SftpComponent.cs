@@ -39,8 +39,7 @@ namespace RebexFtpComponent
         {
             get
             {
-                var serverType = _sftp.ServerType;
-                switch (serverType)
+                switch (_sftp.ServerType)
                 {
                     case SftpServerType.Unix:
                         return ServerOsName.Unix;
@@ -247,8 +246,7 @@ namespace RebexFtpComponent
             }
             catch (ProxySocketException ex)
             {
-                var e = _exceptionConverter.Convert(ex);
-                throw e;
+                throw _exceptionConverter.Convert(ex);
             }
         }
 
@@ -336,28 +334,23 @@ namespace RebexFtpComponent
         {
             if (exception is ArgumentException)
             {
-                var ex = _exceptionConverter.Convert(exception as ArgumentException, ftpConnectionSettings.ProxySetting);
-                throw ex;
+                throw _exceptionConverter.Convert(exception as ArgumentException, ftpConnectionSettings.ProxySetting);
             }
             if (exception is SftpException)
             {
-                var ex = _exceptionConverter.Convert(exception as SftpException, ftpConnectionSettings.ProxySetting);
-                throw ex;
+                throw _exceptionConverter.Convert(exception as SftpException, ftpConnectionSettings.ProxySetting);
             }
             if (exception is SocketException)
             {
-                var ex = _exceptionConverter.Convert(exception as SocketException, ftpConnectionSettings.ProxySetting);
-                throw ex;
+                throw _exceptionConverter.Convert(exception as SocketException, ftpConnectionSettings.ProxySetting);
             }
             if (exception is FileNotFoundException)
             {
-                var ex = new PrivateKeyNotFoundException();
-                throw ex;
+                throw new PrivateKeyNotFoundException();
             }
             if (exception is UnauthorizedAccessException)
             {
-                var ex = new PrivateKeyNotAccessibleException();
-                throw ex;
+                throw new PrivateKeyNotAccessibleException();
             }
             throw exception;
         }
@@ -392,18 +385,15 @@ namespace RebexFtpComponent
         {
             if (exception is SocketException)
             {
-                var ex = _exceptionConverter.Convert(exception as SocketException);
-                throw ex;
+                throw _exceptionConverter.Convert(exception as SocketException);
             }
             if (exception is SftpException)
             {
-                var ex = _exceptionConverter.Convert(exception as SftpException);
-                throw ex;
+                throw _exceptionConverter.Convert(exception as SftpException);
             }
             if (exception is ThreadInterruptedException)
             {
-                var ex = new OperationAbortedException(string.Empty);
-                throw ex;
+                throw new OperationAbortedException(string.Empty);
             }
             throw exception;
         }
@@ -634,8 +624,7 @@ namespace RebexFtpComponent
             Collection<IFileSystemItem> remoteItemsCollection = new Collection<IFileSystemItem>();
             foreach (Rebex.Net.SftpItem item in lstItems)
             {
-                IFileSystemItem remoteItem = ConvertToRemoteItem(item, path);
-                remoteItemsCollection.Add(remoteItem);
+                remoteItemsCollection.Add(ConvertToRemoteItem(item, path));
             }
             return remoteItemsCollection;
         }
@@ -644,15 +633,13 @@ namespace RebexFtpComponent
         {
             var combinedPath = DSUtilities.IO.FileSystemUtilities.Path.Combine(path, item.Name);
             string fullPath = combinedPath.Replace(Constants.PathSeparatorSlash, Constants.SftpPathSeparatorBackSlash);
-            var remoteItem = new FileSystemItem(item.Name, fullPath, item.IsDirectory, item.Length,
+            return new FileSystemItem(item.Name, fullPath, item.IsDirectory, item.Length,
                 item.Modified, item.CreationTime, item.LastAccessTime,
                 new UnixFilePermissions((int)item.Permissions))
                 {
                     IsFtpItem = true,
                     IsSymlink = item.IsLink
                 };
-
-            return remoteItem;
         }
 
         public bool IsFileExists(string path)

@@ -62,8 +62,7 @@ namespace CertificateValidation
 
 		private void AttemptsSslValidation()
 		{
-			const ValidationOptions validationParameters = ValidationOptions.None;
-			_validationResult = _certificateChain.Validate(_serverName, validationParameters);
+			_validationResult = _certificateChain.Validate(_serverName, ValidationOptions.None);
 		}
 
 		public bool IsValid()
@@ -135,9 +134,7 @@ namespace CertificateValidation
 		{
 			var prefixIndex = identityData.IndexOf($"{prefix}=", StringComparison.Ordinal);
 			var valueIndex = prefixIndex + prefix.Length + 1;
-			var value = identityData.Substring(valueIndex);
-
-			return value;
+			return identityData.Substring(valueIndex);
 		}
 
 		public FtpTransferCore.FtpComponentContract.EventArgs.IdentityInfo GetOwnerInfo()
